@@ -4,7 +4,8 @@ namespace UniversalIVAEditor {public sealed class Catalog{
  /// All lookups are ordinal, so IDs are case-sensitive. Sources maps "TYPE:id" to the url or file
  /// the node came from.
  /// </summary>
- public readonly Dictionary<string,ConfigNode> Internals=new Dictionary<string,ConfigNode>(StringComparer.Ordinal),Props=new Dictionary<string,ConfigNode>(StringComparer.Ordinal),Layouts=new Dictionary<string,ConfigNode>(StringComparer.Ordinal),Presets=new Dictionary<string,ConfigNode>(StringComparer.Ordinal),Defaults=new Dictionary<string,string>(StringComparer.Ordinal),Sources=new Dictionary<string,string>(StringComparer.Ordinal);
+ public readonly Dictionary<string,ConfigNode> Internals=new Dictionary<string,ConfigNode>(StringComparer.Ordinal),Props=new Dictionary<string,ConfigNode>(StringComparer.Ordinal),Layouts=new Dictionary<string,ConfigNode>(StringComparer.Ordinal),Presets=new Dictionary<string,ConfigNode>(StringComparer.Ordinal);
+ public readonly Dictionary<string,string> Defaults=new Dictionary<string,string>(StringComparer.Ordinal),Sources=new Dictionary<string,string>(StringComparer.Ordinal);
  /// <summary>
  /// conflicts holds "kind:id" keys barred for the rest of the load. definitionIds spans layouts,
  /// presets and defaults together.
