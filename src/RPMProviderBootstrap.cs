@@ -88,7 +88,7 @@ namespace UniversalIVAEditor
             {
                 try
                 {
-                    var m = ProviderRegistry.AddMissing(list, (Type)type, () => Activator.CreateInstance((Type)type, vessel));
+                    var m = ProviderRegistry.AddMissing(list, (Type)type, () => Activator.CreateInstance((Type)type, new object[] { vessel }));
                     baseType.GetField("vessel").SetValue(m, vessel);
                     // Part is null on the CreateJSIModules path, so success is reported only when
                     // filling through Ensure.

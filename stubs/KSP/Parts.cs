@@ -198,7 +198,7 @@ public class PartModule : MonoBehaviour
     public virtual void OnLoad(ConfigNode node) { }
     public virtual void OnSave(ConfigNode node) { }
 
-    internal void Load(ConfigNode node)
+    public void Load(ConfigNode node)
     {
         Compiler.LoadFields(this, node);
         if (bool.TryParse(node.GetValue("isEnabled"), out bool enabledValue)) isEnabled = enabledValue;
