@@ -19,18 +19,14 @@ public sealed class RuntimeEVA : MonoBehaviour {
 	private static RuntimeEVA Current(Part part) => part.GetComponents<RuntimeEVA>().FirstOrDefault(s => !s.retiring);
 
 	public static void Apply(Part part, InternalModel model, Transform view, ConfigNode snapshot) {
+		Reset(part);
 		var eva = snapshot.GetNode("EVA");
-		var state = Current(part);
 		if (eva == null) {
-			Reset(part);
 			return;
 		}
-		if (state == null) {
-			state = part.gameObject.AddComponent<RuntimeEVA>();
-			state.owner = part;
-			state.originalAirlock = part.airlock;
-		}
-		state.Clear();
+		var state = part.gameObject.AddComponent<RuntimeEVA>();
+		state.owner = part;
+		state.originalAirlock = part.airlock;
 		// EXIT and LADDER points are in the part model frame, HATCH points in the layout group.
 		state.frame = part.transform.Find("model") ?? part.transform;
 		foreach (var port in eva.GetNodes("PORT")) {
@@ -49,9 +45,6 @@ public sealed class RuntimeEVA : MonoBehaviour {
 			box.size = EVAConfiguration.Size(ladder);
 			box.isTrigger = true;
 		}
-		state.exits.ReleaseUnused(
-			new HashSet<string>(eva.GetNodes("PORT").Select(p => p.GetNode("EXIT").GetValue("id"))),
-			t => Destroy(t.gameObject));
 	}
 
 	public static void Reset(Part part) {

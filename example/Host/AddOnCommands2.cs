@@ -1,4 +1,4 @@
-// Host commands for the RPM, HullCam VDS and Reviva/B9PartSwitch stand-ins: `rpm METHOD [TYPE] [VALUE]`, `ivaswitch`, `ivaselect N|TITLE`.
+// Host commands for the RPM, HullCam VDS and Reviva/B9PartSwitch stand-ins: `rpm METHOD [TYPE] [VALUE]`, `part`, `ivaswitch`, `ivaselect N|TITLE`.
 using System;
 using System.Collections;
 using System.Linq;
@@ -36,6 +36,15 @@ static partial class Program
             else Console.WriteLine("result " + Convert.ToString(fn.DynamicInvoke(), System.Globalization.CultureInfo.InvariantCulture));
             foreach (PartModule m in FlightVessel.parts.SelectMany(p => p.Modules.Cast<PartModule>()).Where(m => m.GetType().Namespace == "HullcamVDS"))
                 Console.WriteLine("  hullcam " + RrField(m, "cameraName") + " on " + m.part.partInfo.name + " active=" + RrField(m, "camActive") + " enabled=" + RrField(m, "camEnabled"));
+        };
+        Commands["part"] = a =>
+        {
+            PrintTree(FlightPart.transform, 1);
+            foreach (PartModule m in FlightPart.Modules.Cast<PartModule>().Where(m => m.GetType().Namespace == "HullcamVDS"))
+                Console.WriteLine(" hullcam " + RrField(m, "cameraName") + " transform=" + RrField(m, "cameraTransformName") + " position " + V((UnityEngine.Vector3)RrField(m, "cameraPosition"))
+                    + " forward " + V((UnityEngine.Vector3)RrField(m, "cameraForward")) + " up " + V((UnityEngine.Vector3)RrField(m, "cameraUp")));
+            foreach (UnityEngine.MonoBehaviour t in FlightPart.internalModel?.GetComponentsInChildren<UnityEngine.MonoBehaviour>(true).Where(c => c.GetType().FullName == "JSI.JSITextMesh") ?? Enumerable.Empty<UnityEngine.MonoBehaviour>())
+                Console.WriteLine(" label #" + t.GetComponentInParent<InternalProp>().propID + " text=\"" + t.GetType().GetProperty("text").GetValue(t, null) + "\" material=" + (t.GetComponent<UnityEngine.MeshRenderer>()?.sharedMaterial != null));
         };
         Commands["ivaswitch"] = a =>
         {

@@ -114,6 +114,7 @@ static partial class Program
         Commands["quit"] = a => quit = true;
         Commands["frame"] = a => { int n = a.Length > 0 ? int.Parse(a[0]) : 1; Frames(n); Console.WriteLine("ran " + n + " frame(s), frameCount=" + Time.frameCount); };
         Commands["show"] = a => Console.WriteLine(GUIRecorder.Dump().TrimEnd());
+        Commands["clipboard"] = a => Console.WriteLine("clipboard: " + GUIUtility.systemCopyBuffer);
         Commands["editor"] = a =>
         {
             Scene(GameScenes.EDITOR, "EditorAny");
@@ -148,7 +149,13 @@ static partial class Program
             Console.WriteLine("flight vessel: " + string.Join(", ", FlightVessel.parts.Select(p => p.partInfo.name + " crew=" + p.protoModuleCrew.Count)));
         };
         Commands["click"] = a => { bool ok = GUIRecorder.Click(Rest(a, 0)); Frames(FramesPerCommand); Console.WriteLine(ok ? "clicked " + Rest(a, 0) : "no enabled control '" + Rest(a, 0) + "'"); };
-        Commands["type"] = a => { bool ok = GUIRecorder.Type(a[0], Rest(a, 1)); Frames(FramesPerCommand); Console.WriteLine(ok ? "typed into " + a[0] : "no enabled field '" + a[0] + "'"); };
+        Commands["type"] = a =>
+        {
+            string name = a[0] == "\"\"" ? "" : a[0]; bool ok = false;
+            for (int n = a.Length - 1; n > 1 && !ok; n--) ok = GUIRecorder.Type(name = string.Join(" ", a.Take(n)), Rest(a, n).Replace("\\n", "\n")); // a field name with spaces
+            if (!ok) ok = GUIRecorder.Type(name = a[0] == "\"\"" ? "" : a[0], Rest(a, 1).Replace("\\n", "\n"));
+            Frames(FramesPerCommand); Console.WriteLine(ok ? "typed into " + name : "no enabled field '" + a[0] + "'");
+        };
         Commands["mouse"] = a =>
         {
             var type = a.Length > 2 ? (EventType)Enum.Parse(typeof(EventType), "Mouse" + a[2], true) : EventType.MouseMove;
@@ -187,12 +194,17 @@ static partial class Program
     static void PrintIva(Part part)
     {
         InternalModel model = part.internalModel;
+        Console.WriteLine(part.partInfo.name + " airlock " + (part.airlock ? part.airlock.name : "-"));
+        foreach (Transform t in part.GetComponentsInChildren<Transform>(true).Where(t => t.gameObject.tag != "Untagged"))
+            Console.WriteLine(" " + t.gameObject.tag + " " + t.name + " in " + t.parent.name + " local " + V(t.localPosition) + " " + V(t.localRotation.eulerAngles) + " world " + V(t.position)
+                + (t.GetComponent<BoxCollider>() is BoxCollider box ? " box " + V(box.size) + (box.isTrigger ? " trigger" : "") : ""));
         if (model == null) { Console.WriteLine(part.partInfo.name + ": no IVA"); return; }
         Console.WriteLine(part.partInfo.name + " IVA " + model.internalName + ":");
         PrintTree(model.transform, 1);
         Console.WriteLine(" props (" + model.props.Count + "):");
         foreach (InternalProp prop in model.props)
-            Console.WriteLine("  #" + prop.propID + " " + prop.propName + (prop.gameObject.activeInHierarchy ? "" : " (inactive)") + " local " + V(prop.transform.localPosition) + " " + V(prop.transform.localRotation.eulerAngles) + " " + V(prop.transform.localScale));
+            Console.WriteLine("  #" + prop.propID + " " + prop.propName + (prop.gameObject.activeInHierarchy ? "" : " (inactive)")
+                + (prop != model && prop.GetComponentsInChildren<Renderer>(true).Length > 0 && prop.GetComponentsInChildren<Renderer>(true).All(r => !r.enabled) ? " (hidden)" : "") + " local " + V(prop.transform.localPosition) + " " + V(prop.transform.localRotation.eulerAngles) + " " + V(prop.transform.localScale));
         Console.WriteLine(" seats (" + model.seats.Count + "):");
         for (int i = 0; i < model.seats.Count; i++)
         {

@@ -179,7 +179,7 @@ namespace UnityEngine
         public static void Scroll(float dy) { Enqueue(new Pending { Type = EventType.ScrollWheel, Pos = queuedPos, Delta = new Vector2(0, dy) }); }
         public static void Key(KeyCode key) { Enqueue(new Pending { Type = EventType.KeyDown, Pos = queuedPos, Key = key }); }
         public static bool Click(string textTooltipOrName) => Find(clickable, textTooltipOrName, "ec", null);
-        public static bool Type(string controlName, string text) => Find(typeable, controlName, "nv", text ?? "");
+        public static bool Type(string controlName, string text) => Find(typeable, controlName, "nvc", text ?? "");
         static bool Find(string[] kinds, string key, string modes, string text)
         {
             foreach (char mode in modes) {
