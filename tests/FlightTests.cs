@@ -8,8 +8,7 @@ namespace UniversalIVAEditor.Tests
     {
         const string Active = "GameData/UniversalIVAEditor/UserPresets/Active/exampleCabin.cfg", Spaces = "GameData/Example/Spaces/spaces.cfg";
 
-        // Apply for Part on exampleCabin: IVA moved up 0.1, switch [0] moved -0.2 in x, switch [1] deleted, gauge [2]
-        // cloned, a light added, a seat map with seat 1 raised to 0.25.
+        // Apply for Part: IVA up 0.1, switch [0] -0.2 in x, switch [1] deleted, gauge cloned, light added, seat 1 up 0.25.
         static HostSession Cabin()
         {
             var host = new HostSession();
