@@ -8,7 +8,6 @@ namespace UniversalIVAEditor.Tests
     {
         const string Active = "GameData/UniversalIVAEditor/UserPresets/Active/exampleCabin.cfg";
         static readonly string[] Open = { "editor exampleCabin", "launcher", "click exampleCabin" };
-        static string[] Shows(string output) => output.Split(new[] { "> show" }, StringSplitOptions.None).Skip(1).ToArray();
         static string Line(string show, string start) => show.Split('\n').First(l => l.TrimStart().StartsWith(start));
         static string Field(string show, string key, string field) => show.Split('\n').First(l => l.Contains("name=\"UIVA:" + key) && l.Contains(field + "\""));
         const string Gauge = "edit:568a0b9689ff0bfb3af4a70a83ca743a6321e356f2e5c1070cb49742e348588a";
@@ -19,7 +18,7 @@ namespace UniversalIVAEditor.Tests
             var host = new HostSession();
             host.Write("GameData/Test/warn.cfg", "INTERNAL\n{\n name = WarnSpace\n MODEL\n {\n  model = Example/Spaces/cabin\n }\n"
                 + " PROP\n {\n  name = ExampleFlapLabel\n  position = 0, 0.3, 0.5\n }\n PROP\n {\n  name = NoSuchProp\n }\n}\n");
-            string[] shows = Shows(host.Run(Open.Concat(new[] { "type \"\" warn", "show", "click WarnSpace", "click Props", "click Placed", "show", "click Debug", "show" }).ToArray()));
+            string[] shows = HostSession.Shows(host.Run(Open.Concat(new[] { "type \"\" warn", "show", "click WarnSpace", "click Props", "click Placed", "show", "click Debug", "show" }).ToArray()));
             Assert.Contains("\"WarnSpace  [0 seats]\"", shows[0]);
             Assert.DoesNotContain("ExampleCabinSpace", shows[0]);
             Assert.Contains("\"[0] ExampleFlapLabel\"", shows[1]);
@@ -45,7 +44,7 @@ namespace UniversalIVAEditor.Tests
                 "click Reset selection", "click Apply for Part" }).ToArray());
             Assert.Contains("Scale must be positive", output);
             Assert.Contains("Enter finite numbers", output);
-            Assert.Contains("value=\"0.1\"", Field(Shows(output)[0], "whole", "position:2"));
+            Assert.Contains("value=\"0.1\"", Field(HostSession.Shows(output)[0], "whole", "position:2"));
             string saved = host.Read(Active);
             Assert.Contains("position = 0.25,0,0\n\t\trotation = 0,0.707106769,0,0.707106769\n\t\tscale = 2,1,1", saved.Replace("\r", ""));
             Assert.Contains("name = ExampleGauge\n\t\tposition = 0,0.3,0", saved.Replace("\r", ""));
@@ -68,7 +67,7 @@ namespace UniversalIVAEditor.Tests
                 "mouse 635 406 down", "mouse 665 376 drag", "mouse 665 376 up",
                 "click Move", "click Local axes", "click Snap", "mouse 685 406 down", "mouse 710 406 drag", "mouse 710 406 up",
                 "click Apply for Part" }).ToArray());
-            string[] shows = Shows(output);
+            string[] shows = HostSession.Shows(output);
             Assert.Contains("value=\"0.69\"", Field(shows[0], Gauge, "position:0"));
             Assert.Contains("value=\"0.26\"", Field(shows[1], Gauge, "position:0"));
             Assert.DoesNotContain("(disabled)", Line(shows[1], "[Button] \"Redo\""));
@@ -83,7 +82,7 @@ namespace UniversalIVAEditor.Tests
         public void PreviewOrbitsPansZoomsSelectsAndCentres()
         {
             var host = new HostSession();
-            string[] shows = Shows(host.Run(Open.Concat(new[] {
+            string[] shows = HostSession.Shows(host.Run(Open.Concat(new[] {
                 "mouse 640 470 down", "mouse 640 470 up", "show",
                 "mouse 400 600 down 1", "mouse 700 600 drag 1", "mouse 700 600 up 1",
                 "mouse 554 600 down 2", "mouse 604 600 drag 2", "mouse 604 600 up 2",

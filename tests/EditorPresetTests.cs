@@ -8,14 +8,13 @@ namespace UniversalIVAEditor.Tests
     {
         const string Active = "GameData/UniversalIVAEditor/UserPresets/Active/";
         static string[] Open(string part, params string[] lines) => new[] { "editor " + part + " exampleCabin", "launcher", "click " + part }.Concat(lines).ToArray();
-        static string[] Shows(string output) => output.Split(new[] { "> show" }, System.StringSplitOptions.None).Skip(1).ToArray();
 
         [Fact]
         public void CamerasAddEditAdvancedConvertRemove()
         {
             var host = new HostSession("hullcam");
             string f = "UIVA:camera:ExampleDockingCam:";
-            string[] shows = Shows(host.Run(Open("exampleCamPod", "click ExamplePodSpace", "click Camera", "click ExampleDockingCam", "click Add camera",
+            string[] shows = HostSession.Shows(host.Run(Open("exampleCamPod", "click ExamplePodSpace", "click Camera", "click ExampleDockingCam", "click Add camera",
                 "type " + f + "position:0 0.1", "type " + f + "position:2 0.3", "click Set", "show",
                 "click Debug", "click Advanced", "show", "click Existing HullCam", "click Use ExampleHullCam", "type " + f + "position 0,0,0", "click Update camera",
                 "click Simple", "click Convert to Local camera", "show", "click Apply for Part", "click Remove camera", "show")));
@@ -39,7 +38,7 @@ namespace UniversalIVAEditor.Tests
                 "type position:0 0.5", "type position:1 1", "type position:2 -0.25", "click Set", "click Allow boarding from outside",
                 "click Add Ladder area", "type scale:1 2", "mouse 980 457 down", "mouse 980 457 up", "show", "click Apply for Part",
                 "click Delete Ladder", "show"));
-            string[] shows = Shows(output);
+            string[] shows = HostSession.Shows(output);
             Assert.Contains("\"EVA Entry\"", shows[0]);
             Assert.Contains("\"Facing\"", shows[0]);
             Assert.DoesNotContain("Toggle] \"Ladder ", shows[1]);
@@ -52,7 +51,7 @@ namespace UniversalIVAEditor.Tests
         [Fact]
         public void UndoRedoAndDirtyTitle()
         {
-            string[] shows = Shows(new HostSession().Run(Open("examplePod", "type UIVA::position:0 0.25", "click Set", "frame 15", "show",
+            string[] shows = HostSession.Shows(new HostSession().Run(Open("examplePod", "type UIVA::position:0 0.25", "click Set", "frame 15", "show",
                 "click Undo", "frame 15", "show", "click Redo", "frame 15", "show")));
             Assert.Contains("Example Pod *\"", shows[0]);
             Assert.Contains("Example Pod\"", shows[1]);
@@ -70,7 +69,7 @@ namespace UniversalIVAEditor.Tests
                 "type UIVA:preset:description first line\\nsecond line", "click Export", "click IVA : Example Pod", "click exampleCabin",
                 "click [+] Shared", "click bad.cfg", "click Import selected", "show", "click Parent", "click Pod Layout.cfg",
                 "click Import selected", "show", "click Reload Presets", "show"));
-            string[] shows = Shows(output);
+            string[] shows = HostSession.Shows(output);
             string file = host.Read("GameData/UniversalIVAEditor/UserPresets/Pod Layout.cfg");
             Assert.Contains("title = Pod Layout", file);
             Assert.Contains("author = Jeb", file);
@@ -86,7 +85,7 @@ namespace UniversalIVAEditor.Tests
         public void ApplyForPartReopensAndResetDisables()
         {
             var host = new HostSession();
-            string[] shows = Shows(host.Run(Open("examplePod", "type UIVA::position:0 0.25", "click Set", "click Apply for Part",
+            string[] shows = HostSession.Shows(host.Run(Open("examplePod", "type UIVA::position:0 0.25", "click Set", "click Apply for Part",
                 "type UIVA::position:1 0.5", "click Set", "click Apply for Part", "click Close", "launcher", "launcher", "click examplePod", "show",
                 "click Reset for Part", "click Close", "launcher", "launcher", "click examplePod", "show")));
             Assert.Contains("position:1\" value=\"0.5\"", shows[0]);

@@ -9,8 +9,7 @@ namespace UniversalIVAEditor.Tests
     [Collection("Game")]
     public class FlightRulesTests
     {
-        static ConfigNode Node(string text) => ConfigNode.Parse(text).nodes[0];
-        static ConfigNode Source() => Node("INTERNAL { name = S\n MODULE { name = InternalSeat\n }\n PROP { name = A\n }\n PROP { name = B\n position = 1,0,0\n }\n }");
+        static ConfigNode Source() => Game.Node("INTERNAL { name = S\n MODULE { name = InternalSeat\n }\n PROP { name = A\n }\n PROP { name = B\n position = 1,0,0\n }\n }");
         static ConfigNode Edit(ConfigNode layout, ConfigNode source, int index)
         {
             var e = layout.AddNode("PROP_EDIT"); e.AddValue("name", source.GetNodes("PROP")[index].GetValue("name")); e.AddValue("index", index); e.AddValue("path", "1");
@@ -27,7 +26,7 @@ namespace UniversalIVAEditor.Tests
                 var s = Configuration.Copy(snapshot); change(s.GetNode("UIVA_LAYOUT"));
                 try { Configuration.ValidateSnapshot(s, source, n => n != "Gone", capacity, require); return "ok"; } catch (FormatException e) { return e.Message; }
             }
-            Action<ConfigNode> Add(params string[] texts) => l => { foreach (string text in texts) l.AddNode(Node(text)); };
+            Action<ConfigNode> Add(params string[] texts) => l => { foreach (string text in texts) l.AddNode(Game.Node(text)); };
             Action<ConfigNode> E(Action<ConfigNode> change) => l => change(l.GetNode("PROP_EDIT"));
             Assert.Equal("ok", V(l => { }));
             Assert.Equal("Not enough seats; add a complete seat map", V(l => { }, 2));
@@ -54,7 +53,7 @@ namespace UniversalIVAEditor.Tests
         {
             ConfigNode source = Source(), layout = EditSession.New("p", source).GetNode("UIVA_LAYOUT"); Edit(layout, source, 1);
             ConfigNode free = Configuration.Copy(source);
-            free.nodes.Insert(1, Node("PROP { name = FreeIva_Hatch\n }")); free.AddNode(Node("MODULE { name = InternalModuleFreeIva\n }"));
+            free.nodes.Insert(1, Game.Node("PROP { name = FreeIva_Hatch\n }")); free.AddNode(Game.Node("MODULE { name = InternalModuleFreeIva\n }"));
             Assert.True(FreeIvaCompatibility.Matches(layout, free));
             var reconciled = Configuration.Copy(layout); FreeIvaCompatibility.Reconcile(reconciled, free);
             Assert.Equal("2", reconciled.GetNode("PROP_EDIT").GetValue("index"));
@@ -108,7 +107,7 @@ namespace UniversalIVAEditor.Tests
             Part part = Game.Part("exampleCabin");
             ConfigNode source = PresetStore.Library.Internals["ExampleCabinSpace"];
             var session = new EditSession(EditSession.New("exampleCabin", source));
-            session.Layout.AddNode(Node("PROP_EDIT { name = ExampleGauge\n index = 2\n path = 3\n }"));
+            session.Layout.AddNode(Game.Node("PROP_EDIT { name = ExampleGauge\n index = 2\n path = 3\n }"));
             Func<Action<ConfigNode>, string> preflight = change =>
             {
                 var s = Configuration.Copy(session.Data); change(s.GetNode("UIVA_LAYOUT"));
@@ -117,8 +116,8 @@ namespace UniversalIVAEditor.Tests
             Assert.Equal("ok", preflight(l => { }));
             Assert.Equal("Prop hierarchy mismatch: ExampleGauge", preflight(l => l.GetNode("PROP_EDIT").SetValue("path", "1")));
             Assert.Equal("Source prop identity mismatch: ExampleGauge", preflight(l => l.GetNode("PROP_EDIT").SetValue("index", "7")));
-            Assert.Equal("Prop prefab is unavailable: Nope", preflight(l => l.AddNode(Node("PROP_ADD { name = Nope\n }"))));
-            Assert.Equal("ok", preflight(l => l.AddNode(Node("PROP_ADD { name = FreeIva_Nope\n }"))));
+            Assert.Equal("Prop prefab is unavailable: Nope", preflight(l => l.AddNode(Game.Node("PROP_ADD { name = Nope\n }"))));
+            Assert.Equal("ok", preflight(l => l.AddNode(Game.Node("PROP_ADD { name = FreeIva_Nope\n }"))));
             Assert.Equal("Internal prefab is unavailable", preflight(l => l.SetValue("internal", "Nowhere")));
 
             InternalModel template = PartLoader.GetInternalPart("ExampleCabinSpace");

@@ -29,6 +29,9 @@ namespace UniversalIVAEditor.Tests
             }
         }
 
+        /// <summary>The first node of a cfg text.</summary>
+        public static ConfigNode Node(string text) => ConfigNode.Parse(text).nodes[0];
+
         /// <summary>An editor part of that name, with no user presets on disk.</summary>
         public static Part Part(string name)
         {

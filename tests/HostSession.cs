@@ -43,6 +43,9 @@ namespace UniversalIVAEditor.Tests
             }
         }
 
+        /// <summary>The window printouts of the session's `show` commands, in order.</summary>
+        public static string[] Shows(string output) => output.Split(new[] { "> show" }, StringSplitOptions.None).Skip(1).ToArray();
+
         /// <summary>Writes a file under the game root, e.g. a preset or a patched cfg.</summary>
         public void Write(string relative, string text)
         {

@@ -33,9 +33,8 @@ namespace UniversalIVAEditor.Tests
             Assert.Contains("exampleBacklight = 1", profile);
         }
 
-        static ConfigNode Node(string text) => ConfigNode.Parse(text).nodes[0];
-        static readonly ConfigNode Layout = Node("S { UIVA_LAYOUT { internal = Space } }");
-        static ConfigNode Computer(string extra = "") => Node("MODULE { name = MASFlightComputer\n flightComputerId = x\n persistentId = 7\n isEnabled = True\n shipDescription = d\n " + extra + " }");
+        static readonly ConfigNode Layout = Game.Node("S { UIVA_LAYOUT { internal = Space } }");
+        static ConfigNode Computer(string extra = "") => Game.Node("MODULE { name = MASFlightComputer\n flightComputerId = x\n persistentId = 7\n isEnabled = True\n shipDescription = d\n " + extra + " }");
         static MASConfiguration.Candidate Donor(string part, ConfigNode module, params string[] internals) => new MASConfiguration.Candidate { Part = part, Module = module, Internals = internals };
 
         [Fact]
@@ -46,9 +45,9 @@ namespace UniversalIVAEditor.Tests
             Assert.Equal("pod", native.GetValue("sourcePart"));
             ConfigNode module = native.GetNode("MODULE");
             Assert.Equal(new[] { "name", "requiresPower" }, module.values.Select(v => v.name));
-            Assert.Throws<FormatException>(() => MASConfiguration.Sanitize(Node("MODULE { name = MASMonitor }")));
+            Assert.Throws<FormatException>(() => MASConfiguration.Sanitize(Game.Node("MODULE { name = MASMonitor }")));
 
-            ConfigNode saved = Node("S { UIVA_LAYOUT { internal = Space }\n INTEGRATION { MAS { source = original\n sourcePart = old\n MODULE { name = MASFlightComputer\n flightComputerId = y } } } }");
+            ConfigNode saved = Game.Node("S { UIVA_LAYOUT { internal = Space }\n INTEGRATION { MAS { source = original\n sourcePart = old\n MODULE { name = MASFlightComputer\n flightComputerId = y } } } }");
             ConfigNode kept = MASConfiguration.Select(saved, null, "cabin", new[] { Donor("a", Computer(), "Space") });
             Assert.Equal("old", kept.GetValue("sourcePart"));
             Assert.Null(kept.GetNode("MODULE").GetValue("flightComputerId"));
@@ -72,10 +71,10 @@ namespace UniversalIVAEditor.Tests
         public void ValidateAcceptsOneComputerProfileOnly()
         {
             MASConfiguration.Validate(Layout);
-            MASConfiguration.Validate(Node("S { INTEGRATION { MAS { MODULE { name = MASFlightComputer } } } }"));
+            MASConfiguration.Validate(Game.Node("S { INTEGRATION { MAS { MODULE { name = MASFlightComputer } } } }"));
             foreach (string bad in new[] { "MAS { MODULE { name = MASFlightComputer } }\n MAS { MODULE { name = MASFlightComputer } }", "MAS { source = default }",
                 "MAS { MODULE { name = MASFlightComputer }\n MODULE { name = MASFlightComputer } }", "MAS { MODULE { name = MASComponent } }" })
-                Assert.Throws<FormatException>(() => MASConfiguration.Validate(Node("S { INTEGRATION { " + bad + " } }")));
+                Assert.Throws<FormatException>(() => MASConfiguration.Validate(Game.Node("S { INTEGRATION { " + bad + " } }")));
         }
 
         [Fact]
