@@ -24,8 +24,8 @@ public static class AssemblyLoader
     public class LoadedAssembly
     {
         public Assembly assembly;
-        public string name, path;
-        public LoadedAssembly(Assembly assembly) { this.assembly = assembly; name = assembly.GetName().Name; path = assembly.Location; }
+        public string name;
+        public LoadedAssembly(Assembly assembly) { this.assembly = assembly; name = assembly.GetName().Name; }
     }
     public static List<LoadedAssembly> loadedAssemblies = new List<LoadedAssembly>();
 }
@@ -90,7 +90,5 @@ public enum KSPActionType { Activate }
 
 public class KSPActionParam
 {
-    public KSPActionGroup group;
-    public KSPActionType type;
-    public KSPActionParam(KSPActionGroup group, KSPActionType type) { this.group = group; this.type = type; }
+    public KSPActionParam(KSPActionGroup group, KSPActionType type) { }
 }

@@ -14,7 +14,6 @@ public class InternalProp : MonoBehaviour
     public InternalModel internalModel;
     public List<InternalModule> internalModules = new List<InternalModule>();
     public Part part { get => internalModel == null || internalModel == this ? owner : internalModel.part; set => owner = value; }
-    public Vessel vessel => part == null ? null : part.vessel;
 
     public InternalModule AddModule(ConfigNode node)
     {
@@ -69,7 +68,7 @@ public class InternalModel : InternalProp
             if (crew.seat != null && crew.seat.internalModel == this && crew.KerbalRef != null) continue;
             var seat = seats.FirstOrDefault(s => !s.taken);
             if (seat == null) { Debug.LogWarning("No free seat for " + crew.name + " in " + internalName); continue; }
-            seat.Seat(crew, seats.IndexOf(seat));
+            seat.Seat(crew);
         }
     }
 }
@@ -80,7 +79,6 @@ public class InternalModule : MonoBehaviour
     public int moduleID;
     public InternalModel internalModel => internalProp == null ? null : internalProp.internalModel;
     public Part part => internalProp == null ? null : internalProp.part;
-    public Vessel vessel => part == null ? null : part.vessel;
     void Awake() => OnAwake();
     public virtual void OnAwake() { }
     public virtual void OnLoad(ConfigNode node) { }
@@ -99,7 +97,7 @@ public class InternalSeat : InternalModule
 
     public override void OnLoad(ConfigNode node) => seatTransform = internalModel == null ? null : internalModel.FindModelTransform(seatTransformName);
 
-    internal void Seat(ProtoCrewMember member, int index)
+    internal void Seat(ProtoCrewMember member)
     {
         var kerbal = AssetBase.BuildKerbal(member.GetKerbalIVAName());
         kerbal.name = member.name;
@@ -113,10 +111,9 @@ public class InternalSeat : InternalModule
         kerbal.eyeInitialPos = kerbal.eyeTransform.localPosition;
         kerbal.capturedInitial = true;
         kerbal.eyeTransform.localPosition = kerbal.eyeInitialPos + offset;
-        kerbal.protoCrewMember = member;
         kerbal.InPart = part;
         taken = true; crew = member; kerbalRef = kerbal;
-        member.seat = this; member.seatIdx = index; member.KerbalRef = kerbal;
+        member.seat = this; member.KerbalRef = kerbal;
     }
 }
 
@@ -136,7 +133,6 @@ public class InternalCamera : MonoBehaviour
 
 public class Kerbal : MonoBehaviour
 {
-    public ProtoCrewMember protoCrewMember;
     public Transform eyeTransform;
     public Vector3 eyeInitialPos;
     public bool capturedInitial;
@@ -148,13 +144,11 @@ public class ProtoCrewMember
     public enum KerbalType { Crew }
     public enum Gender { Male, Female }
     public string name;
-    public KerbalType type;
     public Gender gender;
     public InternalSeat seat;
-    public int seatIdx = -1;
     public Kerbal KerbalRef;
 
-    public ProtoCrewMember(KerbalType type, string name = "Kerbal") { this.type = type; this.name = name; }
+    public ProtoCrewMember(KerbalType type, string name = "Kerbal") { this.name = name; }
     public string GetKerbalIVAName() => gender == Gender.Female ? "kerbalFemaleIVA" : "kerbalMaleIVA";
 }
 

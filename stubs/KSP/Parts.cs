@@ -168,7 +168,7 @@ public class Part : MonoBehaviour
     {
         if (internalModel != null) { internalModel.gameObject.SetActive(false); Destroy(internalModel.gameObject); }
         internalModel = null;
-        foreach (var crew in protoModuleCrew) { crew.seat = null; crew.seatIdx = -1; crew.KerbalRef = null; }
+        foreach (var crew in protoModuleCrew) { crew.seat = null; crew.KerbalRef = null; }
     }
 }
 
@@ -185,7 +185,7 @@ public class PartModuleList : IEnumerable<PartModule>
 public class PartModule : MonoBehaviour
 {
     [Flags]
-    public enum StartState { None = 0, Editor = 1, PreLaunch = 2, Landed = 4, Docked = 8, Flying = 16, Splashed = 32, SubOrbital = 64, Orbital = 128 }
+    public enum StartState { Editor = 1, PreLaunch = 2, Flying = 16 }
     BaseFieldList fields;
     public Part part;
     public string moduleName;
@@ -270,10 +270,7 @@ static class Compiler
             if (type == typeof(bool)) return bool.Parse(text.Trim());
             if (type == typeof(int)) return int.Parse(text, inv);
             if (type == typeof(float)) return float.Parse(text, inv);
-            if (type == typeof(double)) return double.Parse(text, inv);
-            if (type.IsEnum) return Enum.Parse(type, text.Trim(), true);
             if (type == typeof(Vector3)) { var v = Floats(text, 3); return new Vector3(v[0], v[1], v[2]); }
-            if (type == typeof(Quaternion)) { var q = Floats(text, 4); return new Quaternion(q[0], q[1], q[2], q[3]); }
         }
         catch (FormatException) { }
         catch (OverflowException) { }

@@ -65,9 +65,7 @@ namespace AvionicsSystems
 
     internal sealed class VariableRegistrar
     {
-        internal MASFlightComputer comp;
-        internal VariableRegistrar(MASFlightComputer comp) { this.comp = comp; }
-        public void ReleaseResources() => comp = null;
+        public void ReleaseResources() { }
     }
 
     public class MASComponent : InternalModule
@@ -80,7 +78,7 @@ namespace AvionicsSystems
         {
             var comp = MASFlightComputer.Instance(internalProp?.part);
             if (comp == null) { Utility.ComplainLoudly("MASComponent: no flight computer for prop " + internalProp?.propName); return; }
-            variableRegistrar = new VariableRegistrar(comp);
+            variableRegistrar = new VariableRegistrar();
             currentState = true; initialized = true;
         }
 
@@ -105,7 +103,7 @@ namespace AvionicsSystems
         {
             var comp = MASFlightComputer.Instance(internalProp?.part);
             if (comp == null) { Utility.ComplainLoudly("MASMonitor: no flight computer for prop " + internalProp?.propName); return; }
-            variableRegistrar = new VariableRegistrar(comp);
+            variableRegistrar = new VariableRegistrar();
             screen = new RenderTexture(512, 512, 24); screen.Create();
             screenSpace = new GameObject("MASMonitor screen");
             screenSpace.transform.SetParent(transform, false);

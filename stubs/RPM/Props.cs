@@ -73,9 +73,7 @@ namespace JSI
         Mesh mesh;
         string text_ = "";
         float characterSize_ = 0.01f;
-        public Color color { get; set; } = Color.white;
         public string text { get => text_; set { text_ = value ?? ""; Rebuild(); } }
-        public float characterSize { get => characterSize_; set { characterSize_ = value; Rebuild(); } }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         void Awake()
@@ -117,8 +115,7 @@ namespace JSI
 
     public class CallbackAnimationSet : MonoBehaviour
     {
-        internal string variableName;
-        public void Load(ConfigNode node, InternalProp prop) { variableName = node.GetValue("variableName"); }
+        public void Load(ConfigNode node, InternalProp prop) { }
     }
 
     public class JSICallbackAnimator : InternalModule

@@ -85,16 +85,6 @@ namespace UnityEngine
             foreach (GameObject go in objects.ToArray())
                 if (go && go.transform.parent == null && !go.keep) Object.DestroyImmediate(go);
         }
-
-        public static void Clear()
-        {
-            foreach (GameObject go in objects.ToArray())
-                if (go && go.transform.parent == null) Object.DestroyImmediate(go);
-            objects.Clear();
-            pending.Clear();
-            coroutines.Clear();
-            waiting.Clear();
-        }
     }
 
     public static class Time
@@ -111,7 +101,7 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
     }
 
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
     public static class Application
     {

@@ -6,12 +6,11 @@ namespace UnityEngine
 {
     public class Mesh : Object
     {
-        Vector3[] verts = new Vector3[0], norms = new Vector3[0];
+        Vector3[] verts = new Vector3[0];
         int[] tris = new int[0];
         public Bounds bounds { get; private set; }
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set { verts = (Vector3[])(value ?? new Vector3[0]).Clone(); RecalculateBounds(); } }
         public int[] triangles { get => (int[])tris.Clone(); set { tris = (int[])(value ?? new int[0]).Clone(); RecalculateBounds(); } }
-        public Vector3[] normals => (Vector3[])norms.Clone();
         public int vertexCount => verts.Length;
 
         public void RecalculateBounds()
@@ -22,19 +21,9 @@ namespace UnityEngine
             bounds = b;
         }
 
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[verts.Length];
-            for (int i = 0; i + 2 < tris.Length; i += 3)
-            {
-                Vector3 face = Vector3.Cross(verts[tris[i + 1]] - verts[tris[i]], verts[tris[i + 2]] - verts[tris[i]]);
-                for (int k = 0; k < 3; k++) n[tris[i + k]] += face;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            norms = n;
-        }
+        public void RecalculateNormals() { }
 
-        internal void CopyFrom(Mesh source) { verts = source.verts; tris = source.tris; norms = source.norms; bounds = source.bounds; }
+        internal void CopyFrom(Mesh source) { verts = source.verts; tris = source.tris; bounds = source.bounds; }
     }
 
     static class Primitives
@@ -164,10 +153,9 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        internal bool created;
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
-        public bool Create() { created = true; return true; }
-        public void Release() { created = false; }
+        public bool Create() => true;
+        public void Release() { }
     }
 
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3 }
@@ -229,27 +217,14 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        internal virtual Bounds Local => new Bounds();
-        public Bounds bounds => enabled && gameObject.activeInHierarchy ? Primitives.World(transform, Local) : new Bounds();
     }
 
     public sealed class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
-        internal override Bounds Local => new Bounds(center, size);
     }
 
-    public sealed class SphereCollider : Collider
-    {
-        public float radius { get; set; } = 0.5f;
-        internal override Bounds Local => new Bounds(Vector3.zero, Vector3.one * radius * 2);
-    }
+    public sealed class SphereCollider : Collider { }
 
-    public sealed class CapsuleCollider : Collider
-    {
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        internal override Bounds Local => new Bounds(Vector3.zero, new Vector3(radius * 2, Math.Max(height, radius * 2), radius * 2));
-    }
+    public sealed class CapsuleCollider : Collider { }
 }
