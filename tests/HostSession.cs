@@ -16,13 +16,26 @@ namespace UniversalIVAEditor.Tests
     {
         static readonly string Bin = Path.GetDirectoryName(new Uri(typeof(HostSession).Assembly.CodeBase).LocalPath);
         public static readonly string Repo = FindRepo();
-        public readonly string Root = Path.Combine(Path.GetTempPath(), "uiva-" + Guid.NewGuid().ToString("N"));
+        static readonly string Temp = Path.Combine(Path.GetTempPath(), "uiva-tests");
+        public readonly string Root = Path.Combine(Temp, Process.GetCurrentProcess().Id.ToString(), Guid.NewGuid().ToString("N"));
         readonly string addons;
 
         public HostSession(string addons = "")
         {
             this.addons = addons;
             Copy(Path.Combine(Repo, "GameData"), Path.Combine(Root, "GameData"));
+        }
+
+        /// <summary>Removes the game roots of test runs whose process has ended.</summary>
+        static HostSession()
+        {
+            if (!Directory.Exists(Temp)) return;
+            foreach (string dir in Directory.GetDirectories(Temp))
+            {
+                try { if (int.TryParse(Path.GetFileName(dir), out int pid) && !Process.GetProcessById(pid).HasExited) continue; }
+                catch (ArgumentException) { }
+                Directory.Delete(dir, true);
+            }
         }
 
         static string FindRepo()
