@@ -1,14 +1,22 @@
-// Host commands for the add-on stand-ins' own actions.
+// Host commands for the add-on stand-ins' own actions: `hatch N` (FreeIVA), `rpm METHOD [TYPE] [VALUE]`, `part` (RPM, HullCam VDS),
+// `ivaswitch`, `ivaselect N|TITLE` (Reviva/B9PartSwitch).
 using System;
+using System.Collections;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
 
 static partial class Program
 {
+    const BindingFlags RrFlags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+    static object RrField(object o, string field) => o.GetType().GetField(field, RrFlags).GetValue(o);
+    static PartModule RrModule(Part part, string fullName) => part.Modules.Cast<PartModule>().FirstOrDefault(m => m.GetType().FullName == fullName);
+
+    static PartModule RrIvaSwitch() => FlightPart.Modules.Cast<PartModule>().FirstOrDefault(m => m.GetType().FullName == "B9PartSwitch.ModuleB9PartSwitch" && (string)RrField(m, "moduleID") == "IVASwitch")
+        ?? throw new InvalidOperationException("no IVA switch on " + FlightPart.partInfo.name + " (--addons reviva and a preset made for the part)");
+
     static partial void AddOnCommands()
     {
-        AddOnCommands_RpmReviva();
         Commands["hatch"] = a =>
         {
             Part part = FlightPart;
@@ -28,6 +36,61 @@ static partial class Program
             Console.WriteLine("hatch " + n + " " + hatch.name + ": airlock " + (airlock ? airlock.name + " world " + V(airlock.position) : "-")
                 + " CanEVA=" + type.GetProperty("CanEVA").GetValue(hatch, null)
                 + (float.IsNaN(went.x) ? "; nobody went out" : "; kerbal went out at " + V(went)));
+        };
+        Commands["rpm"] = a =>
+        {
+            // As an RPM prop does at its start: find the part's computer from a prop, then ask it for the delegate.
+            Part part = FlightPart;
+            Type computer = AssemblyLoader.loadedAssemblies.Select(l => l.assembly.GetType("JSI.RasterPropMonitorComputer")).FirstOrDefault(t => t != null)
+                ?? throw new InvalidOperationException("RPM is not loaded (--addons rpm)");
+            InternalProp prop = part.internalModel?.props.FirstOrDefault();
+            object comp = prop != null ? computer.GetMethod("FindFromProp").Invoke(null, new object[] { prop }) : RrModule(part, computer.FullName);
+            if (comp == null) { Console.WriteLine("no RPM computer on " + part.partInfo.name); return; }
+            string kind = a.Length > 1 ? a[1] : "Func<double>";
+            Type type = kind == "Func<bool>" ? typeof(Func<bool>) : kind == "Action<bool>" ? typeof(Action<bool>) : kind == "Func<double>" ? typeof(Func<double>) : throw new ArgumentException("TYPE is Func<double>, Func<bool> or Action<bool>");
+            var fn = (Delegate)computer.GetMethod("GetMethod").Invoke(comp, new object[] { a[0], prop, type });
+            if (fn == null) { Console.WriteLine("rpm " + a[0] + " as " + kind + ": no delegate"); return; }
+            Console.WriteLine("rpm " + a[0] + " as " + kind + ": delegate " + fn.Method.DeclaringType?.Name + "." + fn.Method.Name);
+            if (fn is Action<bool> act)
+            {
+                bool value = a.Length < 3 || bool.Parse(a[2]);
+                act(value);
+                Frames(FramesPerCommand);
+                Console.WriteLine("called with " + value.ToString().ToLowerInvariant());
+            }
+            else Console.WriteLine("result " + Convert.ToString(fn.DynamicInvoke(), System.Globalization.CultureInfo.InvariantCulture));
+            foreach (PartModule m in FlightVessel.parts.SelectMany(p => p.Modules.Cast<PartModule>()).Where(m => m.GetType().Namespace == "HullcamVDS"))
+                Console.WriteLine("  hullcam " + RrField(m, "cameraName") + " on " + m.part.partInfo.name + " active=" + RrField(m, "camActive") + " enabled=" + RrField(m, "camEnabled"));
+        };
+        Commands["part"] = a =>
+        {
+            PrintTree(FlightPart.transform, 1);
+            foreach (PartModule m in FlightPart.Modules.Cast<PartModule>().Where(m => m.GetType().Namespace == "HullcamVDS"))
+                Console.WriteLine(" hullcam " + RrField(m, "cameraName") + " transform=" + RrField(m, "cameraTransformName") + " position " + V((UnityEngine.Vector3)RrField(m, "cameraPosition"))
+                    + " forward " + V((UnityEngine.Vector3)RrField(m, "cameraForward")) + " up " + V((UnityEngine.Vector3)RrField(m, "cameraUp")));
+            foreach (UnityEngine.MonoBehaviour t in FlightPart.internalModel?.GetComponentsInChildren<UnityEngine.MonoBehaviour>(true).Where(c => c.GetType().FullName == "JSI.JSITextMesh") ?? Enumerable.Empty<UnityEngine.MonoBehaviour>())
+                Console.WriteLine(" label #" + t.GetComponentInParent<InternalProp>().propID + " text=\"" + t.GetType().GetProperty("text").GetValue(t, null) + "\" material=" + (t.GetComponent<UnityEngine.MeshRenderer>()?.sharedMaterial != null));
+        };
+        Commands["ivaswitch"] = a =>
+        {
+            PartModule b9 = RrIvaSwitch();
+            IList subtypes = (IList)RrField(b9, "subtypes");
+            int current = (int)RrField(b9, "currentSubtypeIndex");
+            PartModule reviva = RrModule(b9.part, "Reviva.ModuleIVASwitch");
+            Console.WriteLine(b9.part.partInfo.name + " IVA switch (" + subtypes.Count + "), internalName=" + (reviva == null ? "-" : RrField(reviva, "internalName")) + ", IVA=" + (b9.part.internalModel?.internalName ?? "none") + ":");
+            for (int i = 0; i < subtypes.Count; i++)
+                Console.WriteLine((i == current ? " *" : "  ") + i + " " + RrField(subtypes[i], "title") + " [" + RrField(subtypes[i], "subtypeName") + "]");
+        };
+        Commands["ivaselect"] = a =>
+        {
+            PartModule b9 = RrIvaSwitch();
+            var subtypes = ((IList)RrField(b9, "subtypes")).Cast<object>().ToList();
+            string key = Rest(a, 0);
+            object pick = int.TryParse(key, out int n) && n >= 0 && n < subtypes.Count ? subtypes[n] : subtypes.FirstOrDefault(s => (string)RrField(s, "title") == key || (string)RrField(s, "subtypeName") == key)
+                ?? throw new ArgumentException("no IVA-switch choice " + key);
+            b9.GetType().GetMethod("SwitchSubtype").Invoke(b9, new[] { RrField(pick, "subtypeName") });
+            Frames(FramesPerCommand);
+            Console.WriteLine("selected " + RrField(pick, "title") + "; IVA=" + (b9.part.internalModel?.internalName ?? "none") + " props=" + (b9.part.internalModel?.props.Count ?? 0));
         };
     }
 }
