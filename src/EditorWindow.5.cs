@@ -101,7 +101,7 @@ namespace UniversalIVAEditor
         {
             EndPointer(true);gizmos.Dispose();thumbnails.Dispose();
             if(module?.part!=null)module.part.SetHighlight(false,false);SaveUI();preview?.Dispose();preview=null;session=null;presetInfoData=null;presetAuthor="";presetDescription="";metadataEditControl=null;open=false;selected=null;selectedItem=null;dragAxis=-1;propListNames=null;propListCatalog=null;propListSearch=null;displayDirty=false;fields.Clear();
-            InputLockManager.RemoveControlLock("UniversalIVAEditor");
+            InputLockManager.RemoveControlLock("UniversalIVAEditor");launcher?.SetFalse(false);
         }
         void OnDestroy()
         {
@@ -136,7 +136,7 @@ namespace UniversalIVAEditor
                 {
                     Configuration.Versioned(session.Data);
                     if(preview==null)preview=new Preview();preview.Build(session,catalog,module.part);preview.Exterior(showExterior);preview.ExteriorTransparency(exteriorTransparency);
-                    selectedItem=preview.Items.FirstOrDefault(i=>Key(i.Node)==selectedKey); selected=FindSelected();
+                    selectedItem=preview.Items.FirstOrDefault(i=>Key(i.Node)==selectedKey); selected=FindSelected();fields.Clear();
                     RestoreCameraSelection();
                     if(selectedKey.StartsWith("eva:")){if(selected==null){selectedKey="";selectedItem=null;fields.Clear();}else if(mode==2&&selected.name!="LADDER")mode=0;}
                 }catch(Exception e){previewError="IVA preview failed: "+e.Message;message=previewError;Log.Error(message,e);preview?.Dispose();preview=null;}

@@ -51,13 +51,16 @@ namespace UniversalIVAEditor.Tests
         [Fact]
         public void UndoRedoAndDirtyTitle()
         {
-            string[] shows = HostSession.Shows(new HostSession().Run(Open("examplePod", "type UIVA::position:0 0.25", "click Set", "frame 15", "show",
-                "click Undo", "frame 15", "show", "click Redo", "frame 15", "show")));
-            Assert.Contains("Example Pod *\"", shows[0]);
-            Assert.Contains("Example Pod\"", shows[1]);
+            var host = new HostSession();
+            string[] shows = HostSession.Shows(host.Run("editor exampleCabin", "launcher", "click exampleCabin", "click Props", "click Placed", "click [1] ExampleSwitch",
+                "type position:0 0.25", "click Set", "frame 15", "show", "click Undo", "frame 15", "show", "click Redo", "frame 15", "show",
+                "click Undo", "type position:1 0.5", "click Set", "click Apply for Part"));
+            Assert.Contains("Example Cabin *\"", shows[0]);
+            Assert.Contains("Example Cabin\"", shows[1]);
             Assert.Contains("position:0\" value=\"0\"", shows[1]);
-            Assert.Contains("Example Pod *\"", shows[2]);
+            Assert.Contains("Example Cabin *\"", shows[2]);
             Assert.Contains("position:0\" value=\"0.25\"", shows[2]);
+            Assert.Contains("position = 0,0.5,0", host.Read(Active + "exampleCabin.cfg"));
         }
 
         [Fact]
@@ -86,8 +89,8 @@ namespace UniversalIVAEditor.Tests
         {
             var host = new HostSession();
             string[] shows = HostSession.Shows(host.Run(Open("examplePod", "type UIVA::position:0 0.25", "click Set", "click Apply for Part",
-                "type UIVA::position:1 0.5", "click Set", "click Apply for Part", "click Close", "launcher", "launcher", "click examplePod", "show",
-                "click Reset for Part", "click Close", "launcher", "launcher", "click examplePod", "show")));
+                "type UIVA::position:1 0.5", "click Set", "click Apply for Part", "click Close", "launcher", "click examplePod", "show",
+                "click Reset for Part", "click Close", "launcher", "click examplePod", "show")));
             Assert.Contains("position:1\" value=\"0.5\"", shows[0]);
             Assert.Contains("position:1\" value=\"0\"", shows[1]);
             Assert.Contains("UIVA_DISABLED", host.Read(Active + "examplePod.cfg"));

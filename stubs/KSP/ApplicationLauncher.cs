@@ -42,5 +42,12 @@ namespace KSP.UI.Screens
             isOn = !isOn;
             (isOn ? onTrue : onFalse)?.Invoke();
         }
+
+        public void SetFalse(bool makeCall)
+        {
+            if (!isOn) return;
+            isOn = false;
+            if (makeCall) onFalse?.Invoke();
+        }
     }
 }
