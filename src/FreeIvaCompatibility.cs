@@ -400,6 +400,7 @@ namespace UniversalIVAEditor
                     x.Index.ToString() == edit.GetValue("index") && x.Name == edit.GetValue("name"));
                 if (b != null && edit.HasValue("path")) edit.SetValue("path", b.Path, false);
             }
+            layout.SetValue("sourceSignature", Configuration.Signature(source), false);
         }
     }
 }

@@ -258,7 +258,7 @@ public static class RevivaIntegration{
   if(!ready)return;Part p=__instance.part;
   // An empty INTERNAL node makes Reviva spawn no interior.
   if(EmptySelection(p,(string)internalName.GetValue(__instance)))p.partInfo.internalConfig=new ConfigNode("INTERNAL");
-  RuntimeState s=p.GetComponent<RuntimeState>()??p.gameObject.AddComponent<RuntimeState>();RuntimeCameras.Reset(p);RuntimeEVA.Reset(p);s.Original=Configuration.Copy(p.partInfo.internalConfig??new ConfigNode("INTERNAL"));s.Snapshot=null;s.Selection=null;s.Failed=false;s.Initialized=false;s.Spawned=false;
+  RuntimeState s=p.GetComponent<RuntimeState>()??p.gameObject.AddComponent<RuntimeState>();RuntimeCameras.Reset(p);RuntimeEVA.Reset(p);MASBootstrap.Reset(p);s.Original=Configuration.Copy(p.partInfo.internalConfig??new ConfigNode("INTERNAL"));s.Snapshot=null;s.Selection=null;s.Failed=false;s.Initialized=false;s.Spawned=false;
  }
  /// <summary>
  /// Returning false skips Reviva's own switch when the selection is empty. needUpdate is cleared

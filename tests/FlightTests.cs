@@ -101,9 +101,12 @@ namespace UniversalIVAEditor.Tests
         public void J25_LayoutSurvivesFreeIvaContentAndReadsTheRulesFile()
         {
             var host = Cabin();
+            string original = host.Read(Spaces);
+            host.Write("GameData/Test/hatch.cfg", "PROP\n{\n name = FreeIva_Hatch\n MODEL\n {\n  model = Example/Props/switch\n }\n}\n");
             Edit(host, Spaces, @"(name = ExampleCabinSpace[\s\S]*?)(\tPROP\s*\{\s*name = ExampleGauge)",
                 "$1\tMODULE\n\t{\n\t\tname = InternalModuleFreeIva\n\t}\n\tPROP\n\t{\n\t\tname = FreeIva_Hatch\n\t\tposition = 0, 0, -0.8\n\t}\n$2");
-            string output = host.Run("flight exampleCabin 2", "iva", "editor exampleCabin", "launcher", "click (exampleCabin)", "click Props", "click Placed", "show");
+            string output = host.Run("flight exampleCabin 2", "iva", "editor exampleCabin", "launcher", "click (exampleCabin)", "click Props", "click Placed", "show",
+                "click [3] ExampleGauge", "type position:1 0.4", "click Set", "click Apply for Part");
             Assert.Contains("UIVA_LayoutTransform local (0,0.1,0)", output);
             Assert.Contains("1 UIVA_Seat_1 crew=Bill Kerman kerbal=yes world (0.6,0.35,0)", output);
             Assert.Contains("[Button] \"[3] ExampleGauge\"", output);
@@ -116,6 +119,12 @@ namespace UniversalIVAEditor.Tests
             output = host.Run("flight exampleCabin 2", "iva");
             Assert.DoesNotContain("Source IVA changed", output);
             Assert.Contains("1 UIVA_Seat_1 crew=Bill Kerman kerbal=yes world (0.6,0.35,0)", output);
+
+            // The layout saved again under FreeIVA still fits the IVA once FreeIVA is gone.
+            File.Delete(Path.Combine(host.Root, "GameData/UniversalIVAEditor/Compatibility/FreeIvaRules.cfg"));
+            host.Write(Spaces, original);
+            output = host.Run("flight exampleCabin 2", "iva");
+            Assert.DoesNotContain("Preset rejected", output);
         }
     }
 }

@@ -10,13 +10,15 @@ namespace UniversalIVAEditor.Tests
         [Fact]
         public void J23_PresetsListedSelectedAndOriginalRestored()
         {
-            var host = new HostSession("reviva");
-            Assert.Contains("Preset registered in IVA Switch", host.Run("editor examplePod", "launcher", "click examplePod", "click ExampleCabinSpace", "click Apply for Part", "show"));
+            var host = new HostSession("reviva,mas");
+            Assert.Contains("Preset registered in IVA Switch", host.Run("editor examplePod", "launcher", "click examplePod", "click ExampleCabinSpace",
+                "click Props", "click ExampleMASButton", "click Apply for Part", "show"));
             string active = host.Read("GameData/UniversalIVAEditor/UserPresets/Active/examplePod.cfg");
             string copy = active.Substring(0, active.IndexOf("UIVA_DEFAULT")).Replace("user.layout.", "user.layout.x").Replace("user.preset.", "user.preset.x")
                 .Replace("TRANSFORM\n\t{\n", "TRANSFORM\n\t{\n\t\tposition = 0,0.1,0\n");
             host.Write("GameData/UniversalIVAEditor/UserPresets/Other.cfg", copy);
-            string output = host.Run("flight examplePod 1", "ivaswitch", "ivaselect my-iva", "iva", "ivaselect my-iva (2)", "ivaselect Original IVA");
+            string output = host.Run("flight examplePod 1", "ivaswitch", "ivaselect my-iva", "iva", "ivaselect my-iva (2)", "part", "ivaselect Original IVA", "frame 5", "part");
+            string[] parts = output.Split(new[] { "> part" }, StringSplitOptions.None);
             Assert.Contains("*0 Original IVA [UIVA_BASE]", output);
             Assert.Contains("1 my-iva [UIVA_", output);
             Assert.Contains("2 my-iva (2) [UIVA_", output);
@@ -24,6 +26,8 @@ namespace UniversalIVAEditor.Tests
             Assert.Contains("UIVA_LayoutTransform local (0,0.1,0)", output);
             Assert.Contains("selected my-iva (2); IVA=ExampleCabinSpace", output);
             Assert.Contains("selected Original IVA; IVA=ExamplePodSpace props=2", output);
+            Assert.Contains("MASFlightComputer audio", parts[1].Substring(0, parts[1].IndexOf("> ")));
+            Assert.DoesNotContain("MASFlightComputer audio", parts[2]);
         }
 
         [Fact]
