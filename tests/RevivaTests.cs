@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Xunit;
 
 namespace UniversalIVAEditor.Tests
@@ -17,8 +18,8 @@ namespace UniversalIVAEditor.Tests
             string copy = active.Substring(0, active.IndexOf("UIVA_DEFAULT")).Replace("user.layout.", "user.layout.x").Replace("user.preset.", "user.preset.x")
                 .Replace("TRANSFORM\n\t{\n", "TRANSFORM\n\t{\n\t\tposition = 0,0.1,0\n");
             host.Write("GameData/UniversalIVAEditor/UserPresets/Other.cfg", copy);
-            string output = host.Run("flight examplePod 1", "ivaswitch", "ivaselect my-iva", "iva", "ivaselect my-iva (2)", "part", "ivaselect Original IVA", "frame 5", "part");
-            string[] parts = output.Split(new[] { "> part" }, StringSplitOptions.None);
+            string output = host.Run("flight examplePod 1", "ivaswitch", "ivaselect my-iva", "iva", "save", "ivaselect my-iva (2)", "save", "part", "ivaselect Original IVA", "frame 5", "part");
+            string[] parts = output.Split(new[] { "> part" }, StringSplitOptions.None), saves = output.Split(new[] { "> save\n" }, StringSplitOptions.None);
             Assert.Contains("*0 Original IVA [UIVA_BASE]", output);
             Assert.Contains("1 my-iva [UIVA_", output);
             Assert.Contains("2 my-iva (2) [UIVA_", output);
@@ -28,6 +29,16 @@ namespace UniversalIVAEditor.Tests
             Assert.Contains("selected Original IVA; IVA=ExamplePodSpace props=2", output);
             Assert.Contains("MASFlightComputer audio", parts[1].Substring(0, parts[1].IndexOf("> ")));
             Assert.DoesNotContain("MASFlightComputer audio", parts[2]);
+
+            // A saved vessel whose choice was retitled keeps it; one whose choice was deleted falls back to the first.
+            host.Write("a.cfg", saves[1].Substring(0, saves[1].IndexOf("> ")));
+            host.Write("b.cfg", saves[2].Substring(0, saves[2].IndexOf("> ")));
+            host.Write("GameData/UniversalIVAEditor/UserPresets/Other.cfg", copy.Replace("title = my-iva", "title = Renamed"));
+            File.Delete(Path.Combine(host.Root, "GameData/UniversalIVAEditor/UserPresets/Active/examplePod.cfg"));
+            string[] loads = host.Run("load a.cfg 1", "ivaswitch", "load b.cfg 1", "ivaswitch").Split(new[] { "> load" }, StringSplitOptions.None);
+            Assert.Contains("IVA=ExampleCabinSpace:\n  0 Original IVA [UIVA_BASE]\n *1 Renamed [UIVA_", loads[1]);
+            Assert.Contains("Missing Reviva preset choice; restored first available IVA for examplePod", loads[2]);
+            Assert.Contains("IVA=ExamplePodSpace:\n *0 Original IVA", loads[2]);
         }
 
         [Fact]

@@ -12,7 +12,7 @@ namespace UniversalIVAEditor.Tests
         static readonly string[] Preset =
         {
             "editor exampleCamPod", "launcher", "click exampleCamPod", "click Debug", "click Camera",
-            "click ExtCam1", "click Add camera", "click Advanced", "click Existing RPM", "show", "click Existing HullCam", "show", "click Local position",
+            "click ExtCam1", "click Add camera", "click Advanced", "click Existing HullCam", "show", "click Existing RPM", "click Use ExampleExtCam1",
             "type UIVA:camera:ExtCam1:position 0.1,0.2,0.3", "type UIVA:camera:ExtCam1:rotation degrees 0,90,0", "click Update camera",
             "click ExtCam2", "click Add camera", "click HullCam switching",
             "type UIVA:camera:ExtCam2:slot nose", "type UIVA:camera:ExtCam2:position 0,0.5,0.2", "type UIVA:camera:ExtCam2:rotation degrees 10,0,0", "click Update camera",
@@ -41,15 +41,17 @@ namespace UniversalIVAEditor.Tests
         [Fact]
         public void J21_CameraAnchorsHullCamModuleAndSave()
         {
-            string output = Run("part", "modify", "save");
+            string output = Run("modify", "save", "undock", "part", "rpm UIVAHullCam_nose:SetActive Action<bool> true");
             Assert.Contains("Use ExampleHullCam", output);
-            Assert.Contains("Use ExampleExtCam1", output);
-            Assert.Contains("ExtCam1 local (0.1,0.2,0.3) (0,90,0)", output);
-            Assert.Contains("UIVA_Anchor_nose local (0,0.5,0.2) (10,0,0)", output);
-            Assert.Contains("hullcam UIVA_nose transform=UIVA_Anchor_nose position (0,0,0) forward (0,0,1)", output);
-            string save = output.Substring(output.LastIndexOf("> save"));
+            string save = output.Substring(output.IndexOf("> save")), undocked = output.Substring(output.IndexOf("> undock"));
+            save = save.Substring(0, save.Length - undocked.Length);
             Assert.Contains("name = MuMechModuleHullCameraZoom", save);
             Assert.Equal(1, save.Split(new[] { "MuMechModuleHullCamera" }, StringSplitOptions.None).Length - 1);
+            // After the part moves to a new vessel (and the emptied one goes), each anchor and the owned camera are there once and still switch.
+            Assert.Contains("ExampleExtCam1 local (0,0,0) (0,0,0) (1,1,1) world (0,0,0) (0,0,0)\n    ExtCam1 local (0.1,0.2,0.3) (0,90,0)", undocked);
+            Assert.Equal(1, undocked.Split(new[] { "UIVA_Anchor_nose local (0,0.5,0.2) (10,0,0)" }, StringSplitOptions.None).Length - 1);
+            Assert.Equal(1, undocked.Split(new[] { "hullcam UIVA_nose transform=UIVA_Anchor_nose position (0,0,0) forward (0,0,1)" }, StringSplitOptions.None).Length - 1);
+            Assert.Contains("hullcam UIVA_nose on exampleCamPod active=True", undocked);
         }
 
         [Fact]

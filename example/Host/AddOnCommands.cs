@@ -59,7 +59,9 @@ static partial class Program
                 Console.WriteLine("called with " + value.ToString().ToLowerInvariant());
             }
             else Console.WriteLine("result " + Convert.ToString(fn.DynamicInvoke(), System.Globalization.CultureInfo.InvariantCulture));
-            foreach (PartModule m in FlightVessel.parts.SelectMany(p => p.Modules.Cast<PartModule>()).Where(m => m.GetType().Namespace == "HullcamVDS"))
+            // HullCam's own camera list, the one its camera cycling goes through.
+            Type hullcam = AssemblyLoader.loadedAssemblies.Select(l => l.assembly.GetType("HullcamVDS.MuMechModuleHullCamera")).FirstOrDefault(t => t != null);
+            foreach (PartModule m in (IList)hullcam?.GetField("sCameras").GetValue(null) ?? new PartModule[0])
                 Console.WriteLine("  hullcam " + RrField(m, "cameraName") + " on " + m.part.partInfo.name + " active=" + RrField(m, "camActive") + " enabled=" + RrField(m, "camEnabled"));
         };
         Commands["part"] = a =>

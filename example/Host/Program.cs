@@ -148,6 +148,14 @@ static partial class Program
             Frames(FramesPerCommand);
             Console.WriteLine("flight vessel: " + string.Join(", ", FlightVessel.parts.Select(p => p.partInfo.name + " crew=" + p.protoModuleCrew.Count)));
         };
+        Commands["load"] = a =>
+        {
+            ConfigNode saved = ConfigNode.Load(Path.Combine(KSPUtil.ApplicationRootPath, a[0]))?.GetNode("PART") ?? throw new ArgumentException("no PART node in " + a[0]);
+            Scene(GameScenes.FLIGHT, "Flight");
+            FlightVessel = FlightGlobals.Launch(saved.GetValue("name"), a.Length > 1 ? int.Parse(a[1]) : 0, saved);
+            Frames(FramesPerCommand);
+            Console.WriteLine("loaded vessel: " + string.Join(", ", FlightVessel.parts.Select(p => p.partInfo.name + " crew=" + p.protoModuleCrew.Count)));
+        };
         Commands["click"] = a => { bool ok = GUIRecorder.Click(Rest(a, 0)); Frames(FramesPerCommand); Console.WriteLine(ok ? "clicked " + Rest(a, 0) : "no enabled control '" + Rest(a, 0) + "'"); };
         Commands["type"] = a =>
         {
@@ -166,6 +174,20 @@ static partial class Program
         Commands["scroll"] = a => { GUIRecorder.Scroll(float.Parse(a[0])); Frames(FramesPerCommand); Console.WriteLine("scrolled " + a[0]); };
         Commands["key"] = a => { GUIRecorder.Key((KeyCode)Enum.Parse(typeof(KeyCode), a[0], true)); Frames(FramesPerCommand); Console.WriteLine("key " + a[0]); };
         Commands["modify"] = a => { GameEvents.onVesselWasModified.Fire(FlightPart.vessel); Frames(FramesPerCommand); Console.WriteLine("vessel modified"); };
+        Commands["undock"] = a =>
+        {
+            // As when the part undocks or decouples: it goes on a new vessel, which is then modified; an emptied vessel is destroyed.
+            Part part = FlightPart; Vessel old = FlightVessel;
+            var vessel = new GameObject(part.partInfo.title).AddComponent<Vessel>();
+            old.parts.Remove(part);
+            part.transform.SetParent(vessel.transform, false);
+            part.vessel = vessel; vessel.parts.Add(part); vessel.loaded = true;
+            FlightGlobals.Vessels.Add(vessel); FlightVessel = vessel;
+            GameEvents.onVesselWasModified.Fire(vessel);
+            Frames(FramesPerCommand);
+            if (old.parts.Count == 0) { UnityEngine.Object.Destroy(old.gameObject); Frames(1); }
+            Console.WriteLine("undocked " + part.partInfo.name + " onto a new vessel");
+        };
         Commands["iva"] = a => PrintIva(FlightPart);
         Commands["save"] = a =>
         {

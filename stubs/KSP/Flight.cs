@@ -23,7 +23,8 @@ public class FlightGlobals : MonoBehaviour
     static readonly string[] names = { "Jebediah Kerman", "Bill Kerman", "Bob Kerman", "Valentina Kerman" };
     public static List<Vessel> Vessels { get; } = new List<Vessel>();
 
-    public static Vessel Launch(string partName, int crew)
+    // With saved, a saved vessel's PART node is loaded: each MODULE node goes to its module before the modules start.
+    public static Vessel Launch(string partName, int crew, ConfigNode saved = null)
     {
         var info = EditorLogic.Info(partName);
         var part = Compiler.BuildPart(info, false);
@@ -35,6 +36,8 @@ public class FlightGlobals : MonoBehaviour
         for (int i = 0; i < crew; i++)
             part.protoModuleCrew.Add(new ProtoCrewMember(ProtoCrewMember.KerbalType.Crew, i < names.Length ? names[i] : "Kerbal " + (i + 1) + " Kerman") { gender = i == 3 ? ProtoCrewMember.Gender.Female : ProtoCrewMember.Gender.Male });
         part.gameObject.SetActive(true);
+        int index = 0;
+        foreach (var node in saved?.GetNodes("MODULE") ?? new ConfigNode[0]) part.LoadModule(node, ref index);
         vessel.loaded = true;
         part.StartModules(PartModule.StartState.PreLaunch);
         Vessels.Add(vessel);

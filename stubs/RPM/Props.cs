@@ -138,6 +138,13 @@ namespace JSI
     {
         [KSPField] public string cameraIDPrefix = "ExtCam";
         [KSPField] public int current = 1;
+
+        // The selected camera's transform, on the part's model.
+        public override void OnStart(StartState state)
+        {
+            string name = cameraIDPrefix + current;
+            if (part.FindModelTransform(name) == null) new GameObject(name).transform.SetParent(part.transform.Find("model"), false);
+        }
     }
 
     public class FlyingCamera
