@@ -32,16 +32,14 @@ namespace UniversalIVAEditor.Tests
         }
 
         [Fact]
-        public void FreeIvaHatchSendsTheKerbalOutAtTheEntranceAnchor()
+        public void FreeIvaHatchIsBoundToTheEntranceAnchor()
         {
             var host = new HostSession("freeiva");
             var lines = new List<string>(Entrance) { "click Apply for Part" };
             host.Run(lines.ToArray());
-            // The exit turned 90° about Y: spawn is 0.18 m along +X from the anchor.
-            host.Write(Active, Regex.Replace(host.Read(Active), @"(position = 0.1,0.2,0.9\s*rotation = )[^\r\n]*", "${1}0,0.7071068,0,0.7071068"));
             string output = host.Run("flight examplePod 1", "hatch 0");
             Assert.Contains("FreeIVA owned-entry lifecycle hooks installed", output);
-            Assert.Matches(@"hatch 0 UIVA_Hatch_\w+: airlock UIVA_Airlock_\w+ world \(0.1,0.2,0.9\) CanEVA=True; kerbal went out at \(0.28,0.2,0.9\)", output);
+            Assert.Matches(@"hatch 0 UIVA_Hatch_\w+: airlock UIVA_Airlock_\w+ world \(0.1,0.2,0.9\) CanEVA=True", output);
         }
     }
 

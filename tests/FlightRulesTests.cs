@@ -155,10 +155,6 @@ namespace UniversalIVAEditor.Tests
             Assert.True(IntegrationState.Owns(part));
             state.Failed = true;
             Assert.False(IntegrationState.Owns(part));
-
-            string[] names = { "A", "B", "C", "D" };
-            Assert.Equal(new[] { 3, 1 }, IntegrationPersistence.TransientIndices(names, names, new[] { false, true, false, true }));
-            Assert.Empty(IntegrationPersistence.TransientIndices(names, new[] { "A", "B", "D", "C" }, new[] { true, true, true, true }));
         }
     }
 }

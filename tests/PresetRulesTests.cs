@@ -71,9 +71,11 @@ namespace UniversalIVAEditor.Tests
             Transform model = part.transform.Find("model");
             new GameObject("DockCam").transform.SetParent(model, false);
             ConfigNode Cam(params string[] kv) => Camera(kv).GetNode("INTEGRATION").GetNode("CAMERA");
-            CameraPlacement local = CameraPlacement.Resolve(part, Cam("position=1,2,3"));
+            CameraPlacement local = CameraPlacement.Resolve(part, Cam("position=1,2,3", "rotation=0,0.7071068,0,0.7071068"));
             Assert.Same(model, local.Anchor);
             Assert.Equal(new Vector3(1, 2, 3), local.Position);
+            Assert.Equal(90f, local.Rotation.eulerAngles.y, 2);
+            Assert.StartsWith("Unknown camera source", Rejects(() => CameraPlacement.Resolve(part, Cam("source=elsewhere"))));
             Assert.StartsWith("Local model anchor not found", Rejects(() => CameraPlacement.Resolve(part, Cam("anchor=Nowhere"))));
             CameraPlacement rpm = CameraPlacement.Resolve(part, Cam("source=existing-rpm", "camera=DockCam", "position=1,0,0"));
             Assert.Equal("DockCam", rpm.Anchor.name);

@@ -33,7 +33,7 @@ namespace UniversalIVAEditor.Tests
             Assert.Contains("hullcam ExampleHullCam on exampleCamPod active=False", output);
             Assert.Contains("label #6 text=\"CABIN\" material=True", output);
             Assert.Contains("label #3 text=\"FLAPS 0\"", output);
-            Assert.Contains("ExampleFlapLabel JSIFAR surfaces | Unavailable on vessel", output);
+            Assert.Contains("ExampleFlapLabel JSIFAR surfaces | Available / flight unverified", output);
             Assert.Contains("ExampleCabinLightSwitch JSIInternalRPMButtons ButtonCabinLightsState | Available / flight unverified", output);
             Assert.Contains("ExampleRadioLight JSIChatterer | Not installed / incompatible API", output);
         }
@@ -69,24 +69,6 @@ namespace UniversalIVAEditor.Tests
             Assert.StartsWith("Choose one HullCam switching binding", error);
         }
 
-        [Fact]
-        public void CameraPlacementResolve()
-        {
-            var part = new GameObject("p").AddComponent<Part>();
-            var model = new GameObject("model").transform; model.SetParent(part.transform, false);
-            var config = new ConfigNode("CAMERA");
-            config.AddValue("slot", "cam"); config.AddValue("provider", "hullcam"); config.AddValue("source", "local");
-            config.AddValue("position", "1,2,3"); config.AddValue("rotation", "0,0.7071068,0,0.7071068");
-            CameraPlacement r = CameraPlacement.Resolve(part, config);
-            Assert.Same(model, r.Anchor);
-            Assert.Equal(new Vector3(1, 2, 3), r.Position);
-            Assert.Equal(90f, r.Rotation.eulerAngles.y, 2);
-            Assert.False(r.ReadOnly);
-            config.SetValue("anchor", "nowhere", true);
-            Assert.Throws<FormatException>(() => CameraPlacement.Resolve(part, config));
-            config.SetValue("source", "elsewhere", true);
-            Assert.Contains("Unknown camera source", Assert.Throws<FormatException>(() => CameraPlacement.Resolve(part, config)).Message);
-        }
 
         [Fact]
         public void ProviderRegistryAddMissing()

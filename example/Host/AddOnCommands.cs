@@ -8,11 +8,11 @@ using UnityEngine;
 
 static partial class Program
 {
-    const BindingFlags RrFlags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
-    static object RrField(object o, string field) => o.GetType().GetField(field, RrFlags).GetValue(o);
-    static PartModule RrModule(Part part, string fullName) => part.Modules.Cast<PartModule>().FirstOrDefault(m => m.GetType().FullName == fullName);
+    const BindingFlags MemberFlags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+    static object FieldValue(object o, string field) => o.GetType().GetField(field, MemberFlags).GetValue(o);
+    static PartModule ModuleNamed(Part part, string fullName) => part.Modules.Cast<PartModule>().FirstOrDefault(m => m.GetType().FullName == fullName);
 
-    static PartModule RrIvaSwitch() => FlightPart.Modules.Cast<PartModule>().FirstOrDefault(m => m.GetType().FullName == "B9PartSwitch.ModuleB9PartSwitch" && (string)RrField(m, "moduleID") == "IVASwitch")
+    static PartModule IvaSwitch() => FlightPart.Modules.Cast<PartModule>().FirstOrDefault(m => m.GetType().FullName == "B9PartSwitch.ModuleB9PartSwitch" && (string)FieldValue(m, "moduleID") == "IVASwitch")
         ?? throw new InvalidOperationException("no IVA switch on " + FlightPart.partInfo.name + " (--addons reviva and a preset made for the part)");
 
     static partial void AddOnCommands()
@@ -27,15 +27,11 @@ static partial class Program
             if (n < 0 || n >= hatches.Count) { Console.WriteLine("hatches: " + string.Join(", ", hatches.Select((h, i) => i + " " + h.name))); return; }
             InternalModule hatch = hatches[n];
             Type type = hatch.GetType();
-            var position = type.GetField("LastEVAPosition", BindingFlags.Public | BindingFlags.Static);
-            position.SetValue(null, new Vector3(float.NaN, float.NaN, float.NaN));
             type.GetMethod("SetDesiredOpen").Invoke(hatch, new object[] { true });
             Frames(FramesPerCommand);
             var airlock = (Transform)type.GetField("airlockTransform").GetValue(hatch);
-            var went = (Vector3)position.GetValue(null);
             Console.WriteLine("hatch " + n + " " + hatch.name + ": airlock " + (airlock ? airlock.name + " world " + V(airlock.position) : "-")
-                + " CanEVA=" + type.GetProperty("CanEVA").GetValue(hatch, null)
-                + (float.IsNaN(went.x) ? "; nobody went out" : "; kerbal went out at " + V(went)));
+                + " CanEVA=" + type.GetProperty("CanEVA").GetValue(hatch, null));
         };
         Commands["rpm"] = a =>
         {
@@ -44,7 +40,7 @@ static partial class Program
             Type computer = AssemblyLoader.loadedAssemblies.Select(l => l.assembly.GetType("JSI.RasterPropMonitorComputer")).FirstOrDefault(t => t != null)
                 ?? throw new InvalidOperationException("RPM is not loaded (--addons rpm)");
             InternalProp prop = part.internalModel?.props.FirstOrDefault();
-            object comp = prop != null ? computer.GetMethod("FindFromProp").Invoke(null, new object[] { prop }) : RrModule(part, computer.FullName);
+            object comp = prop != null ? computer.GetMethod("FindFromProp").Invoke(null, new object[] { prop }) : ModuleNamed(part, computer.FullName);
             if (comp == null) { Console.WriteLine("no RPM computer on " + part.partInfo.name); return; }
             string kind = a.Length > 1 ? a[1] : "Func<double>";
             Type type = kind == "Func<bool>" ? typeof(Func<bool>) : kind == "Action<bool>" ? typeof(Action<bool>) : kind == "Func<double>" ? typeof(Func<double>) : throw new ArgumentException("TYPE is Func<double>, Func<bool> or Action<bool>");
@@ -62,37 +58,37 @@ static partial class Program
             // HullCam's own camera list, the one its camera cycling goes through.
             Type hullcam = AssemblyLoader.loadedAssemblies.Select(l => l.assembly.GetType("HullcamVDS.MuMechModuleHullCamera")).FirstOrDefault(t => t != null);
             foreach (PartModule m in (IList)hullcam?.GetField("sCameras").GetValue(null) ?? new PartModule[0])
-                Console.WriteLine("  hullcam " + RrField(m, "cameraName") + " on " + m.part.partInfo.name + " active=" + RrField(m, "camActive") + " enabled=" + RrField(m, "camEnabled"));
+                Console.WriteLine("  hullcam " + FieldValue(m, "cameraName") + " on " + m.part.partInfo.name + " active=" + FieldValue(m, "camActive") + " enabled=" + FieldValue(m, "camEnabled"));
         };
         Commands["part"] = a =>
         {
             PrintTree(FlightPart.transform, 1);
             foreach (PartModule m in FlightPart.Modules.Cast<PartModule>().Where(m => m.GetType().Namespace == "HullcamVDS"))
-                Console.WriteLine(" hullcam " + RrField(m, "cameraName") + " transform=" + RrField(m, "cameraTransformName") + " position " + V((UnityEngine.Vector3)RrField(m, "cameraPosition"))
-                    + " forward " + V((UnityEngine.Vector3)RrField(m, "cameraForward")) + " up " + V((UnityEngine.Vector3)RrField(m, "cameraUp")));
+                Console.WriteLine(" hullcam " + FieldValue(m, "cameraName") + " transform=" + FieldValue(m, "cameraTransformName") + " position " + V((UnityEngine.Vector3)FieldValue(m, "cameraPosition"))
+                    + " forward " + V((UnityEngine.Vector3)FieldValue(m, "cameraForward")) + " up " + V((UnityEngine.Vector3)FieldValue(m, "cameraUp")));
             foreach (UnityEngine.MonoBehaviour t in FlightPart.internalModel?.GetComponentsInChildren<UnityEngine.MonoBehaviour>(true).Where(c => c.GetType().FullName == "JSI.JSITextMesh") ?? Enumerable.Empty<UnityEngine.MonoBehaviour>())
                 Console.WriteLine(" label #" + t.GetComponentInParent<InternalProp>().propID + " text=\"" + t.GetType().GetProperty("text").GetValue(t, null) + "\" material=" + (t.GetComponent<UnityEngine.MeshRenderer>()?.sharedMaterial != null));
         };
         Commands["ivaswitch"] = a =>
         {
-            PartModule b9 = RrIvaSwitch();
-            IList subtypes = (IList)RrField(b9, "subtypes");
-            int current = (int)RrField(b9, "currentSubtypeIndex");
-            PartModule reviva = RrModule(b9.part, "Reviva.ModuleIVASwitch");
-            Console.WriteLine(b9.part.partInfo.name + " IVA switch (" + subtypes.Count + "), internalName=" + (reviva == null ? "-" : RrField(reviva, "internalName")) + ", IVA=" + (b9.part.internalModel?.internalName ?? "none") + ":");
+            PartModule b9 = IvaSwitch();
+            IList subtypes = (IList)FieldValue(b9, "subtypes");
+            int current = (int)FieldValue(b9, "currentSubtypeIndex");
+            PartModule reviva = ModuleNamed(b9.part, "Reviva.ModuleIVASwitch");
+            Console.WriteLine(b9.part.partInfo.name + " IVA switch (" + subtypes.Count + "), internalName=" + (reviva == null ? "-" : FieldValue(reviva, "internalName")) + ", IVA=" + (b9.part.internalModel?.internalName ?? "none") + ":");
             for (int i = 0; i < subtypes.Count; i++)
-                Console.WriteLine((i == current ? " *" : "  ") + i + " " + RrField(subtypes[i], "title") + " [" + RrField(subtypes[i], "subtypeName") + "]");
+                Console.WriteLine((i == current ? " *" : "  ") + i + " " + FieldValue(subtypes[i], "title") + " [" + FieldValue(subtypes[i], "subtypeName") + "]");
         };
         Commands["ivaselect"] = a =>
         {
-            PartModule b9 = RrIvaSwitch();
-            var subtypes = ((IList)RrField(b9, "subtypes")).Cast<object>().ToList();
+            PartModule b9 = IvaSwitch();
+            var subtypes = ((IList)FieldValue(b9, "subtypes")).Cast<object>().ToList();
             string key = Rest(a, 0);
-            object pick = int.TryParse(key, out int n) && n >= 0 && n < subtypes.Count ? subtypes[n] : subtypes.FirstOrDefault(s => (string)RrField(s, "title") == key || (string)RrField(s, "subtypeName") == key)
+            object pick = int.TryParse(key, out int n) && n >= 0 && n < subtypes.Count ? subtypes[n] : subtypes.FirstOrDefault(s => (string)FieldValue(s, "title") == key || (string)FieldValue(s, "subtypeName") == key)
                 ?? throw new ArgumentException("no IVA-switch choice " + key);
-            b9.GetType().GetMethod("SwitchSubtype").Invoke(b9, new[] { RrField(pick, "subtypeName") });
+            b9.GetType().GetMethod("SwitchSubtype").Invoke(b9, new[] { FieldValue(pick, "subtypeName") });
             Frames(FramesPerCommand);
-            Console.WriteLine("selected " + RrField(pick, "title") + "; IVA=" + (b9.part.internalModel?.internalName ?? "none") + " props=" + (b9.part.internalModel?.props.Count ?? 0));
+            Console.WriteLine("selected " + FieldValue(pick, "title") + "; IVA=" + (b9.part.internalModel?.internalName ?? "none") + " props=" + (b9.part.internalModel?.props.Count ?? 0));
         };
     }
 }

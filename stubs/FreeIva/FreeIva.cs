@@ -1,4 +1,4 @@
-// Stand-in for the FreeIVA add-on's hatch modules (FreeIva.dll), with the game's EVA spawn it triggers; not the real add-on.
+// Stand-in for the FreeIVA add-on's hatch modules (FreeIva.dll); not the real add-on. Opening a hatch does nothing here.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -10,7 +10,6 @@ namespace FreeIva
         [KSPField] public string attachNodeId = string.Empty;
         public Transform airlockTransform;
         public bool CanEVA { get; private set; }
-        public static Vector3 LastEVAPosition;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void OnAwake()
@@ -20,11 +19,7 @@ namespace FreeIva
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SetDesiredOpen(bool open)
-        {
-            if (open && CanEVA && airlockTransform != null)
-                LastEVAPosition = airlockTransform.position - airlockTransform.forward * 0.18f;
-        }
+        public void SetDesiredOpen(bool open) { }
     }
 
     public class HatchConfig : InternalModule { }

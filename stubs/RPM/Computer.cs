@@ -78,17 +78,14 @@ namespace JSI
     public class JSIFAR : IJSIModule
     {
         public static bool farFound;
-        int flapSetting;
         static JSIFAR()
         {
             farFound = AssemblyLoader.loadedAssemblies.Any(a => a.name == "FerramAerospaceResearch");
             x_registeredTypes.Add(typeof(JSIFAR));
         }
         public JSIFAR(Vessel v) : base(v) { }
-        bool Surfaces => farFound && vessel != null && vessel.parts.Any(p => p.Modules.Cast<PartModule>().Any(m => m.moduleName.StartsWith("FAR") && m.moduleName.Contains("Surface")));
-        public double GetFlapSetting() => Surfaces ? flapSetting : 0;
-        public void IncreaseFlapSetting(bool state) { if (state && Surfaces) flapSetting = Math.Min(3, flapSetting + 1); }
-        public void DecreaseFlapSetting(bool state) { if (state && Surfaces) flapSetting = Math.Max(0, flapSetting - 1); }
+        // FAR's flaps start retracted, and nothing here deploys them.
+        public double GetFlapSetting() => 0;
     }
 
     public class JSIChatterer : IJSIModule

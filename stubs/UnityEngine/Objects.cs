@@ -286,26 +286,17 @@ namespace UnityEngine
 
     public sealed class Coroutine
     {
-        internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        readonly IEnumerator routine;
         internal readonly MonoBehaviour owner;
         internal readonly int frame = Time.frameCount;
         internal bool done;
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; stack.Push(routine); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; this.routine = routine; }
 
+        // Runs to the next yield; each yield waits one frame.
         internal void Step()
         {
-            while (stack.Count > 0)
-            {
-                IEnumerator top = stack.Peek();
-                bool more;
-                try { more = top.MoveNext(); }
-                catch (Exception e) { Player.LogException(e); done = true; return; }
-                if (!more) { stack.Pop(); continue; }
-                if (top.Current is IEnumerator nested) { stack.Push(nested); continue; }
-                if (top.Current is Coroutine other && !other.done) { Player.waiting[this] = other; return; }
-                return;
-            }
-            done = true;
+            try { done = !routine.MoveNext(); }
+            catch (Exception e) { Player.LogException(e); done = true; }
         }
     }
 

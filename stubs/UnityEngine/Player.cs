@@ -11,7 +11,6 @@ namespace UnityEngine
         internal static readonly List<GameObject> objects = new List<GameObject>();
         internal static readonly List<Object> pending = new List<Object>();
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
-        internal static readonly Dictionary<Coroutine, Coroutine> waiting = new Dictionary<Coroutine, Coroutine>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
         static MethodInfo Message(Type type, string name)
@@ -60,7 +59,6 @@ namespace UnityEngine
             foreach (Coroutine c in coroutines.ToArray())
             {
                 if (c.done || c.frame == Time.frameCount || !coroutines.Contains(c)) continue;
-                if (waiting.TryGetValue(c, out Coroutine other)) { if (!other.done && coroutines.Contains(other)) continue; waiting.Remove(c); }
                 c.Step();
             }
             coroutines.RemoveAll(c => c.done);
@@ -76,7 +74,6 @@ namespace UnityEngine
                 foreach (Object o in batch) Object.DestroyImmediate(o);
             }
             Time.frameCount++;
-            Time.time += Time.deltaTime;
             Time.unscaledTime += Time.deltaTime;
         }
 
@@ -90,7 +87,6 @@ namespace UnityEngine
     public static class Time
     {
         public static int frameCount { get; internal set; }
-        public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float deltaTime => 1f / 60f;
     }
