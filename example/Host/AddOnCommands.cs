@@ -10,6 +10,7 @@ static partial class Program
 {
     const BindingFlags MemberFlags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
     static object FieldValue(object o, string field) => o.GetType().GetField(field, MemberFlags).GetValue(o);
+    static Type AddOnType(string fullName) => AssemblyLoader.loadedAssemblies.Select(l => l.assembly.GetType(fullName)).FirstOrDefault(t => t != null);
     static PartModule ModuleNamed(Part part, string fullName) => part.Modules.Cast<PartModule>().FirstOrDefault(m => m.GetType().FullName == fullName);
 
     static PartModule IvaSwitch() => FlightPart.Modules.Cast<PartModule>().FirstOrDefault(m => m.GetType().FullName == "B9PartSwitch.ModuleB9PartSwitch" && (string)FieldValue(m, "moduleID") == "IVASwitch")
@@ -37,7 +38,7 @@ static partial class Program
         {
             // As an RPM prop does at its start: find the part's computer from a prop, then ask it for the delegate.
             Part part = FlightPart;
-            Type computer = AssemblyLoader.loadedAssemblies.Select(l => l.assembly.GetType("JSI.RasterPropMonitorComputer")).FirstOrDefault(t => t != null)
+            Type computer = AddOnType("JSI.RasterPropMonitorComputer")
                 ?? throw new InvalidOperationException("RPM is not loaded (--addons rpm)");
             InternalProp prop = part.internalModel?.props.FirstOrDefault();
             object comp = prop != null ? computer.GetMethod("FindFromProp").Invoke(null, new object[] { prop }) : ModuleNamed(part, computer.FullName);
@@ -56,7 +57,7 @@ static partial class Program
             }
             else Console.WriteLine("result " + Convert.ToString(fn.DynamicInvoke(), System.Globalization.CultureInfo.InvariantCulture));
             // HullCam's own camera list, the one its camera cycling goes through.
-            Type hullcam = AssemblyLoader.loadedAssemblies.Select(l => l.assembly.GetType("HullcamVDS.MuMechModuleHullCamera")).FirstOrDefault(t => t != null);
+            Type hullcam = AddOnType("HullcamVDS.MuMechModuleHullCamera");
             foreach (PartModule m in (IList)hullcam?.GetField("sCameras").GetValue(null) ?? new PartModule[0])
                 Console.WriteLine("  hullcam " + FieldValue(m, "cameraName") + " on " + m.part.partInfo.name + " active=" + FieldValue(m, "camActive") + " enabled=" + FieldValue(m, "camEnabled"));
         };

@@ -141,20 +141,11 @@ static partial class Program
             Frames(FramesPerCommand);
             Console.WriteLine("opened " + a[0] + (props ? " (props)" : ""));
         };
-        Commands["flight"] = a =>
-        {
-            Scene(GameScenes.FLIGHT, "Flight");
-            FlightVessel = FlightGlobals.Launch(a[0], a.Length > 1 ? int.Parse(a[1]) : 0);
-            Frames(FramesPerCommand);
-            Console.WriteLine("flight vessel: " + string.Join(", ", FlightVessel.parts.Select(p => p.partInfo.name + " crew=" + p.protoModuleCrew.Count)));
-        };
+        Commands["flight"] = a => Fly("flight", a[0], a, null);
         Commands["load"] = a =>
         {
             ConfigNode saved = ConfigNode.Load(Path.Combine(KSPUtil.ApplicationRootPath, a[0]))?.GetNode("PART") ?? throw new ArgumentException("no PART node in " + a[0]);
-            Scene(GameScenes.FLIGHT, "Flight");
-            FlightVessel = FlightGlobals.Launch(saved.GetValue("name"), a.Length > 1 ? int.Parse(a[1]) : 0, saved);
-            Frames(FramesPerCommand);
-            Console.WriteLine("loaded vessel: " + string.Join(", ", FlightVessel.parts.Select(p => p.partInfo.name + " crew=" + p.protoModuleCrew.Count)));
+            Fly("loaded", saved.GetValue("name"), a, saved);
         };
         Commands["click"] = a => { bool ok = GUIRecorder.Click(Rest(a, 0)); Frames(FramesPerCommand); Console.WriteLine(ok ? "clicked " + Rest(a, 0) : "no enabled control '" + Rest(a, 0) + "'"); };
         Commands["type"] = a =>
@@ -193,11 +184,8 @@ static partial class Program
         {
             foreach (Part part in FlightVessel?.parts ?? new List<Part>())
             {
-                ConstructorInfo ctor = typeof(ProtoPartSnapshot).GetConstructors().First(c => c.GetParameters().Length > 0 && c.GetParameters()[0].ParameterType == typeof(Part));
-                object[] args = ctor.GetParameters().Select((p, i) => i == 0 ? part : p.HasDefaultValue ? p.DefaultValue : p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null).ToArray();
-                var snapshot = (ProtoPartSnapshot)ctor.Invoke(args);
                 var node = new ConfigNode("PART");
-                snapshot.Save(node);
+                new ProtoPartSnapshot(part).Save(node);
                 Console.Write(node.ToString());
             }
         };
@@ -211,6 +199,15 @@ static partial class Program
             Transform cam = InternalCamera.Instance.transform;
             Console.WriteLine("camera on " + crew.name + "'s eye: euler " + V(cam.rotation.eulerAngles) + " rotation " + Q(cam.rotation) + " position " + V(cam.position) + " parent " + (cam.parent ? cam.parent.name : "-"));
         };
+    }
+
+    // The flight scene with one vessel of partName and CREW (a[1]) aboard; saved is a saved PART node to load it from.
+    static void Fly(string said, string partName, string[] a, ConfigNode saved)
+    {
+        Scene(GameScenes.FLIGHT, "Flight");
+        FlightVessel = FlightGlobals.Launch(partName, a.Length > 1 ? int.Parse(a[1]) : 0, saved);
+        Frames(FramesPerCommand);
+        Console.WriteLine(said + " vessel: " + string.Join(", ", FlightVessel.parts.Select(p => p.partInfo.name + " crew=" + p.protoModuleCrew.Count)));
     }
 
     static void PrintIva(Part part)
