@@ -57,7 +57,10 @@ namespace UniversalIVAEditor.Tests
         }
 
         /// <summary>The window printouts of the session's `show` commands, in order.</summary>
-        public static string[] Shows(string output) => output.Split(new[] { "> show" }, StringSplitOptions.None).Skip(1).ToArray();
+        public static string[] Shows(string output) => After(output, "show");
+
+        /// <summary>What the session printed from each use of this command on, in order.</summary>
+        public static string[] After(string output, string command) => output.Split(new[] { "> " + command }, StringSplitOptions.None).Skip(1).ToArray();
 
         /// <summary>Writes a file under the game root, e.g. a preset or a patched cfg.</summary>
         public void Write(string relative, string text)

@@ -23,12 +23,12 @@ namespace UniversalIVAEditor.Tests
             string output = host.Run("editor exampleCabin", "open exampleCabin props", "show", "frame 1", "show", "frame 12", "show",
                 "type \"\" light", "show", "mouse 500 500", "mouse 500 500 down 2", "mouse 550 480 drag 2", "mouse 550 480 up 2",
                 "click ExampleLight", "click Apply for Part");
-            string[] shows = output.Split(new[] { "> show" }, System.StringSplitOptions.None);
+            string[] shows = HostSession.Shows(output);
             // One prop rendered per frame: the first (ExampleBare) fails with its error, then one image a frame.
-            Assert.Contains("tip=\"ExampleBare\\nTest/bare/PROP\\nNo active renderable mesh\"", shows[1]);
-            Assert.Equal(new[] { 0, 1, 9 }, shows.Skip(1).Take(3).Select(Thumbnails));
-            Assert.Contains("\"ExampleRadioLight\"", shows[4]);
-            Assert.DoesNotContain("ExampleGauge", shows[4]);
+            Assert.Contains("tip=\"ExampleBare\\nTest/bare/PROP\\nNo active renderable mesh\"", shows[0]);
+            Assert.Equal(new[] { 0, 1, 9 }, shows.Take(3).Select(Thumbnails));
+            Assert.Contains("\"ExampleRadioLight\"", shows[3]);
+            Assert.DoesNotContain("ExampleGauge", shows[3]);
             // Panning by (50, -20) px at distance 3 moves the view centre by -0.3 right and -0.12 up (pitch 10°).
             ConfigNode add = Active(host).GetNode("PROP_ADD");
             Assert.Equal("ExampleLight", add.GetValue("name"));

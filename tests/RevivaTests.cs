@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace UniversalIVAEditor.Tests
@@ -19,7 +20,7 @@ namespace UniversalIVAEditor.Tests
                 .Replace("TRANSFORM\n\t{\n", "TRANSFORM\n\t{\n\t\tposition = 0,0.1,0\n");
             host.Write("GameData/UniversalIVAEditor/UserPresets/Other.cfg", copy);
             string output = host.Run("flight examplePod 1", "ivaswitch", "ivaselect my-iva", "iva", "save", "ivaselect my-iva (2)", "save", "part", "ivaselect Original IVA", "frame 5", "part");
-            string[] parts = output.Split(new[] { "> part" }, StringSplitOptions.None), saves = output.Split(new[] { "> save\n" }, StringSplitOptions.None);
+            string[] parts = HostSession.After(output, "part"), saves = HostSession.After(output, "save\n").Select(s => s.Substring(0, s.IndexOf("> "))).ToArray();
             Assert.Contains("*0 Original IVA [UIVA_BASE]", output);
             Assert.Contains("1 my-iva [UIVA_", output);
             Assert.Contains("2 my-iva (2) [UIVA_", output);
@@ -27,18 +28,18 @@ namespace UniversalIVAEditor.Tests
             Assert.Contains("UIVA_LayoutTransform local (0,0.1,0)", output);
             Assert.Contains("selected my-iva (2); IVA=ExampleCabinSpace", output);
             Assert.Contains("selected Original IVA; IVA=ExamplePodSpace props=2", output);
-            Assert.Contains("MASFlightComputer audio", parts[1].Substring(0, parts[1].IndexOf("> ")));
-            Assert.DoesNotContain("MASFlightComputer audio", parts[2]);
+            Assert.Contains("MASFlightComputer audio", parts[0].Substring(0, parts[0].IndexOf("> ")));
+            Assert.DoesNotContain("MASFlightComputer audio", parts[1]);
 
             // A saved vessel whose choice was retitled keeps it; one whose choice was deleted falls back to the first.
-            host.Write("a.cfg", saves[1].Substring(0, saves[1].IndexOf("> ")));
-            host.Write("b.cfg", saves[2].Substring(0, saves[2].IndexOf("> ")));
+            host.Write("a.cfg", saves[0]);
+            host.Write("b.cfg", saves[1]);
             host.Write("GameData/UniversalIVAEditor/UserPresets/Other.cfg", copy.Replace("title = my-iva", "title = Renamed"));
             File.Delete(Path.Combine(host.Root, "GameData/UniversalIVAEditor/UserPresets/Active/examplePod.cfg"));
-            string[] loads = host.Run("load a.cfg 1", "ivaswitch", "load b.cfg 1", "ivaswitch").Split(new[] { "> load" }, StringSplitOptions.None);
-            Assert.Contains("IVA=ExampleCabinSpace:\n  0 Original IVA [UIVA_BASE]\n *1 Renamed [UIVA_", loads[1]);
-            Assert.Contains("Missing Reviva preset choice; restored first available IVA for examplePod", loads[2]);
-            Assert.Contains("IVA=ExamplePodSpace:\n *0 Original IVA", loads[2]);
+            string[] loads = HostSession.After(host.Run("load a.cfg 1", "ivaswitch", "load b.cfg 1", "ivaswitch"), "load");
+            Assert.Contains("IVA=ExampleCabinSpace:\n  0 Original IVA [UIVA_BASE]\n *1 Renamed [UIVA_", loads[0]);
+            Assert.Contains("Missing Reviva preset choice; restored first available IVA for examplePod", loads[1]);
+            Assert.Contains("IVA=ExamplePodSpace:\n *0 Original IVA", loads[1]);
         }
 
         [Fact]
