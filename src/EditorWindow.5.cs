@@ -138,7 +138,7 @@ namespace UniversalIVAEditor
                     if(preview==null)preview=new Preview();preview.Build(session,catalog,module.part);preview.Exterior(showExterior);preview.ExteriorTransparency(exteriorTransparency);
                     selectedItem=preview.Items.FirstOrDefault(i=>Key(i.Node)==selectedKey); selected=FindSelected();fields.Clear();
                     RestoreCameraSelection();
-                    if(selectedKey.StartsWith("eva:")){if(selected==null){selectedKey="";selectedItem=null;fields.Clear();}else if(mode==2&&selected.name!="LADDER")mode=0;}
+                    if(selectedKey.StartsWith("eva:")){if(selected==null){selectedKey="";selectedItem=null;}else if(mode==2&&selected.name!="LADDER")mode=0;}
                 }catch(Exception e){previewError="IVA preview failed: "+e.Message;message=previewError;Log.Error(message,e);preview?.Dispose();preview=null;}
             }
         }
