@@ -165,7 +165,7 @@ namespace UniversalIVAEditor
             window.height=Mathf.Min(window.height,Screen.height-20);window.x=Mathf.Clamp(window.x,0,Screen.width-window.width);window.y=Mathf.Clamp(window.y,0,Screen.height-window.height);
             sidebarWidth=Mathf.Clamp(sidebarWidth,170,window.width*.32f);inspectorWidth=Mathf.Clamp(inspectorWidth,210,window.width*.35f);
             if(window.Contains(Event.current.mousePosition)||PointerActive)
-                InputLockManager.SetControlLock(ControlTypes.EDITOR_UI_SHIP_SAVE,"UniversalIVAEditor");
+                InputLockManager.SetControlLock(ControlTypes.EDITOR_LOCK,"UniversalIVAEditor");
             else InputLockManager.RemoveControlLock("UniversalIVAEditor");
             // IsDirty is polled at most four times a second, on Repaint.
             if(Event.current.type == EventType.Repaint && Time.unscaledTime >= nextDirtyCheck)

@@ -233,7 +233,7 @@ namespace UniversalIVAEditor
                 // Updating always re-enables the camera. If the slot text differs, ReplaceCamera
                 // records the key rename.
                 next.SetValue("slot", fields[key + "slot"], true); next.SetValue("enabled", "true", true);
-                next.SetValue("provider", provider, false); next.SetValue("source", source, false);
+                next.SetValue("provider", provider, true); next.SetValue("source", source, true);
                 // Both anchor and camera are removed first, so only the one matching the chosen
                 // source is written back.
                 next.RemoveValue("anchor"); next.RemoveValue("camera");

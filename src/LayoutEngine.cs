@@ -160,6 +160,7 @@ namespace UniversalIVAEditor
                 if(FreeIvaCompatibility.Optional(add)&&!catalog.Props.ContainsKey(add.GetValue("name")))continue;
                 if(add.HasValue("cloneIndex"))RequireBinding(bindings,int.Parse(add.GetValue("cloneIndex")));
                 if(!PartLoader.Instance.internalProps.Any(p=>p.propName==add.GetValue("name")))throw new FormatException("Prop prefab is unavailable: "+add.GetValue("name"));
+                if(!catalog.Props.ContainsKey(add.GetValue("name")))throw new FormatException("Missing prop: "+add.GetValue("name"));
             }
         }
         public static Transform Apply(InternalModel model,ConfigNode snapshot,Catalog catalog)

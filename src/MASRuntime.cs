@@ -27,7 +27,8 @@ namespace UniversalIVAEditor {
       // The previous model stays in retiredModels so that Manages still claims its props until
       // Unity destroys it.
       if (model != null && model != nextModel) retiredModels.Add(model);
-      model = nextModel; profile = Configuration.Copy(nextProfile); profileHash = nextHash; terminal = false; computerWarning = null; pending.Clear();
+      // A retired computer whose model is kept waits for no destroy.
+      model = nextModel; if (retiringModel == model) retiringModel = null; profile = Configuration.Copy(nextProfile); profileHash = nextHash; terminal = false; computerWarning = null; pending.Clear();
       if (found != null && retiringComputer != found) computer = found;
       if (part.FindModuleImplementing<ModuleCommand>() == null) { Fail("ModuleCommand is required by MAS; no command module was added"); return; }
       var deleted = model.GetComponent<DeletedPropVisibility>();
@@ -56,7 +57,7 @@ namespace UniversalIVAEditor {
     void Tick() {
       if (owner == null || !HighLogic.LoadedSceneIsFlight) { enabled = false; return; }
       retiredModels.RemoveWhere(m => m == null);
-      // Unity's overloaded null check makes this wait until the old InternalModel is destroyed.
+      // Unity's overloaded null check makes this wait until a replaced InternalModel is destroyed.
       // The retired computer is removed only then, and no earlier than the frame after Retire.
       // Nothing else advances until that happens.
       if (retiringComputer != null) { if (Time.frameCount <= retireFrame || retiringModel != null) return; var old = retiringComputer; retiringComputer = null; owner.RemoveModule(old); retiringModel = null; }

@@ -77,7 +77,7 @@ namespace UniversalIVAEditor
                 if (policy == "loading-only" || policy == "preserve") { Log.Trace("Preserved loaded module: " + type.FullName); continue; }
                 try
                 {
-                    ConfigNode config = Resolve(definition, module.moduleID, type.Name);
+                    ConfigNode config = Resolve(definition, module.moduleID, type.FullName);
                     InternalModule originalModule = original == null ? null : original.GetComponents<InternalModule>().FirstOrDefault(m => m.GetType() == type && m.moduleID == module.moduleID);
                     if (policy == "label") RPMTextBinding.RestoreLabel(module, originalModule, config);
                     else if (policy == "config-holder")

@@ -255,10 +255,10 @@ public static class RevivaIntegration{
   }else if(runtime?.Snapshot!=null)__result=true;
  }
  static void ConfigUpdated(PartModule __instance){
-  if(!ready)return;Part p=__instance.part;
-  // An empty INTERNAL node makes Reviva spawn no interior.
-  if(EmptySelection(p,(string)internalName.GetValue(__instance)))p.partInfo.internalConfig=new ConfigNode("INTERNAL");
-  RuntimeState s=p.GetComponent<RuntimeState>()??p.gameObject.AddComponent<RuntimeState>();RuntimeCameras.Reset(p);RuntimeEVA.Reset(p);MASBootstrap.Reset(p);s.Original=Configuration.Copy(p.partInfo.internalConfig??new ConfigNode("INTERNAL"));s.Snapshot=null;s.Selection=null;s.Failed=false;s.Initialized=false;s.Spawned=false;
+  if(!ready)return;Part p=__instance.part;bool empty=EmptySelection(p,(string)internalName.GetValue(__instance));
+  // An empty INTERNAL node makes Reviva spawn no interior. Original then keeps the interior it had.
+  if(empty)p.partInfo.internalConfig=new ConfigNode("INTERNAL");
+  RuntimeState s=p.GetComponent<RuntimeState>()??p.gameObject.AddComponent<RuntimeState>();RuntimeCameras.Reset(p);RuntimeEVA.Reset(p);MASBootstrap.Reset(p);if(!empty||s.Original==null)s.Original=Configuration.Copy(p.partInfo.internalConfig??new ConfigNode("INTERNAL"));s.Snapshot=null;s.Selection=null;s.Failed=false;s.Initialized=false;s.Spawned=false;
  }
  /// <summary>
  /// Returning false skips Reviva's own switch when the selection is empty. needUpdate is cleared

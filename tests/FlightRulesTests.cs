@@ -118,6 +118,10 @@ namespace UniversalIVAEditor.Tests
             Assert.Equal("Source prop identity mismatch: ExampleGauge", preflight(l => l.GetNode("PROP_EDIT").SetValue("index", "7")));
             Assert.Equal("Prop prefab is unavailable: Nope", preflight(l => l.AddNode(Game.Node("PROP_ADD { name = Nope\n }"))));
             Assert.Equal("ok", preflight(l => l.AddNode(Game.Node("PROP_ADD { name = FreeIva_Nope\n }"))));
+            // A prop the game loaded but the catalog lacks fails before Apply changes the model.
+            ConfigNode gauge = PresetStore.Library.Props["ExampleGauge"]; PresetStore.Library.Props.Remove("ExampleGauge");
+            try { Assert.Equal("Missing prop: ExampleGauge", preflight(l => l.AddNode(Game.Node("PROP_ADD { name = ExampleGauge\n }")))); }
+            finally { PresetStore.Library.Props["ExampleGauge"] = gauge; }
             Assert.Equal("Internal prefab is unavailable", preflight(l => l.SetValue("internal", "Nowhere")));
 
             InternalModel template = PartLoader.GetInternalPart("ExampleCabinSpace");
