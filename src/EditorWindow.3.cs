@@ -228,7 +228,7 @@ namespace UniversalIVAEditor
         void CapturePointer()
         {
             GUIUtility.hotControl = pointerControl; pointerStart = ScreenMouse;
-            InputLockManager.SetControlLock(ControlTypes.EDITOR_UI_SHIP_SAVE, "UniversalIVAEditor");
+            InputLockManager.SetControlLock(ControlTypes.EDITOR_LOCK, "UniversalIVAEditor");
         }
         void Splitter(bool left, float height)
         {

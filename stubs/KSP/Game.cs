@@ -76,7 +76,7 @@ public static class GameEvents
 }
 
 [Flags]
-public enum ControlTypes : ulong { EDITOR_UI_SHIP_SAVE = 1, EDITOR_LOCK = ~0UL }
+public enum ControlTypes : ulong { EDITOR_LOCK = ~0UL }
 
 public static class InputLockManager
 {
