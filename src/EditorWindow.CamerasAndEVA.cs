@@ -127,9 +127,9 @@ namespace UniversalIVAEditor
                 message = "Camera added. Export to save or Apply for Part to activate.";
             }); GUI.enabled = true;
             foreach (ConfigNode camera in usedCameras) {
-                bool assigned = selectedKey == Key(camera);
-                if (GUILayout.Toggle(assigned, camera.GetValue("slot")
-                    + (camera.GetValue("enabled") == "false" ? " (disabled)" : ""), "Button") && !assigned)
+                bool isSelected = selectedKey == Key(camera);
+                if (GUILayout.Toggle(isSelected, camera.GetValue("slot")
+                    + (camera.GetValue("enabled") == "false" ? " (disabled)" : ""), "Button") && !isSelected)
                     SelectCamera(camera);
             }
             // The selection is re-read every frame, because undo, redo or Replace may have swapped
@@ -139,7 +139,7 @@ namespace UniversalIVAEditor
             ConfigNode data = selected;
             // The "camera:<slot>:" prefix gives each camera its own field buffers in the shared
             // fields dictionary.
-            string cameraSlot = data.GetValue("slot"); string key = "camera:" + cameraSlot + ":";
+            string key = "camera:" + data.GetValue("slot") + ":";
             selectedItem = preview?.Items.FirstOrDefault(i => Key(i.Node) == selectedKey);
             if (selectedItem?.Error != null) GUILayout.Label(selectedItem.Error);
             else if (selectedItem?.ReadOnly == true) GUILayout.Label("Existing source position (read-only).");
@@ -213,7 +213,7 @@ namespace UniversalIVAEditor
                 "Blank uses the part model root; offsets use anchor axes.");
             else {
                 ConnectionField(key, "camera", node.GetValue("camera") ?? "");
-                foreach (string id in RuntimeCameras.Choices(module.part, source))
+                foreach (string id in RuntimeCameras.Choices(partTarget.part, source))
                     if (GUILayout.Button("Use " + id)) fields[key + "camera"] = id;
             }
             // For HullCam with an existing HullCam source there are no position or rotation
@@ -289,9 +289,9 @@ namespace UniversalIVAEditor
                     float size = preview.CameraMarkerSize(item, local);
                     // A non-positive size means the marker is not to be drawn.
                     if (size <= 0f) continue;
-                    Transform path = item.Transform;
-                    Vector3 center = path.position;
-                    Vector3 right = path.right * size, up = path.up * size, forward = path.forward * size;
+                    Transform marker = item.Transform;
+                    Vector3 center = marker.position;
+                    Vector3 right = marker.right * size, up = marker.up * size, forward = marker.forward * size;
                     // The corners are ordered around the rim, so joining i to (i + 1) % 4 closes
                     // the square.
                     Vector3[] front = { center - right - up, center + right - up,
@@ -372,18 +372,18 @@ namespace UniversalIVAEditor
                 foreach (string openingKind in new[] { "HATCH", "EXIT" }) {
                     ConfigNode node = port.GetNode(openingKind);
                     if (node == null) continue;
-                    bool assigned = selectedKey == Key(node);
-                    if (GUILayout.Toggle(assigned,
-                        openingKind == "HATCH" ? "Internal Entry" : "External Entry", "Button") && !assigned)
+                    bool isSelected = selectedKey == Key(node);
+                    if (GUILayout.Toggle(isSelected,
+                        openingKind == "HATCH" ? "Internal Entry" : "External Entry", "Button") && !isSelected)
                         SelectEVA(node);
                 }
             }
             foreach (ConfigNode ladder in session?.Data.GetNode("EVA")?.GetNodes("LADDER")
                 ?? new ConfigNode[0]) {
-                bool assigned = selectedKey == Key(ladder);
-                if (GUILayout.Toggle(assigned,
+                bool isSelected = selectedKey == Key(ladder);
+                if (GUILayout.Toggle(isSelected,
                     "Ladder " + ladder.GetValue("id").Substring(0, Math.Min(6, ladder.GetValue("id").Length)),
-                    "Button") && !assigned) SelectEVA(ladder);
+                    "Button") && !isSelected) SelectEVA(ladder);
             }
         }
         /// <summary>
@@ -409,8 +409,8 @@ namespace UniversalIVAEditor
             if (port != null) {
                 // Boarding counts as allowed unless it is stored explicitly as "false".
                 bool allow = port.GetValue("boarding") != "false";
-                bool changed = GUILayout.Toggle(allow, "Allow boarding from outside");
-                if (changed != allow) { session.Checkpoint(); port.SetValue("boarding", changed ? "true" : "false", true); Changed(false); }
+                bool toggled = GUILayout.Toggle(allow, "Allow boarding from outside");
+                if (toggled != allow) { session.Checkpoint(); port.SetValue("boarding", toggled ? "true" : "false", true); Changed(false); }
             }
             if (GUILayout.Button(selected.name == "LADDER" ? "Delete Ladder" : "Delete Entrance")) {
                 EndPointer(true);
@@ -487,14 +487,14 @@ namespace UniversalIVAEditor
                     } else {
                         // The arrow spans 4 sizes each way along the rotated outward axis. The
                         // head marks the EVA side and the tail the IVA side.
-                        Vector3 oppositeSide = p.rotation * EVAConfiguration.OutwardAxis(item.Node.name);
-                        Vector3 eva = p.position + oppositeSide * size * 4f, iva = p.position - oppositeSide * size * 4f;
+                        Vector3 outward = p.rotation * EVAConfiguration.OutwardAxis(item.Node.name);
+                        Vector3 eva = p.position + outward * size * 4f, iva = p.position - outward * size * 4f;
                         MarkerLine(eva, iva, local);
-                        MarkerLine(eva, eva - oppositeSide * size + p.right * size * .55f, local);
-                        MarkerLine(eva, eva - oppositeSide * size - p.right * size * .55f, local);
+                        MarkerLine(eva, eva - outward * size + p.right * size * .55f, local);
+                        MarkerLine(eva, eva - outward * size - p.right * size * .55f, local);
                         MarkerLabel(eva, "EVA Entry", local, true); MarkerLabel(iva, "IVA Entry", local, false);
                     }
-                    Vector3 upLabel = p.position + p.up * size * 2f; MarkerLabel(upLabel, "Up", local, true);
+                    MarkerLabel(p.position + p.up * size * 2f, "Up", local, true);
                     if (item.Node.name == "EXIT") {
                         // The cross sits 0.18 m along local forward, the spawn offset shown in the
                         // inspector.

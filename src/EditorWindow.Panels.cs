@@ -65,8 +65,8 @@ namespace UniversalIVAEditor
             return string.Concat(MASBootstrap.Status, "\n", RevivaIntegration.Diagnostics, "\n", message, "\n",
                 string.Join("\n", preview?.Warnings ?? Enumerable.Empty<string>()), "\n",
                 string.Join("\n", catalog.Errors), "\nLast flight (unverified):\n",
-                string.Join("\n", module == null ? Enumerable.Empty<string>()
-                : IntegrationState.Last(module.part.partInfo.name)));
+                string.Join("\n", partTarget == null ? Enumerable.Empty<string>()
+                : IntegrationState.Last(partTarget.part.partInfo.name)));
         }
         /// <summary>
         /// An empty search matches everything, because IndexOf of an empty string returns 0.
@@ -78,8 +78,8 @@ namespace UniversalIVAEditor
                 // The seat count is the number of InternalSeat modules in the template.
                 int seats = entry.Value.GetNodes("MODULE").Count(n => n.GetValue("name") == "InternalSeat");
                 if (GUILayout.Button(entry.Key + "  [" + seats + " seats]")) {
-                    if (session == null) session = new EditSession(EditSession.New(module.part.partInfo.name, entry.Value));
-                    else session.Replace(EditSession.New(module.part.partInfo.name, entry.Value));
+                    if (session == null) session = new EditSession(EditSession.New(partTarget.part.partInfo.name, entry.Value));
+                    else session.Replace(EditSession.New(partTarget.part.partInfo.name, entry.Value));
                     selectedKey = "whole"; Changed(false);
                     string path;
                     // Shows the template's source path when the catalog knows it.
@@ -167,7 +167,7 @@ namespace UniversalIVAEditor
             if (GUILayout.Button("Create / fill seat map")) Run(() => {
                 InternalModel model = PartLoader.GetInternalPart(session.Layout.GetValue("internal"));
                 var missing = new List<ConfigNode>();
-                for (int i = 0; i < module.part.CrewCapacity; i++) {
+                for (int i = 0; i < partTarget.part.CrewCapacity; i++) {
                     if (session.Layout.GetNodes("SEAT").Any(n => n.GetValue("slot") == i.ToString())) continue;
                     ConfigNode seat = new ConfigNode("SEAT"); seat.AddValue("slot", i);
                     seat.AddValue("transform", "seat-" + i);
@@ -241,12 +241,11 @@ namespace UniversalIVAEditor
             if (selectedKey.StartsWith("eva:")) return EVAConfiguration.Nodes(session.Data)
                 .FirstOrDefault(n => Key(n) == selectedKey);
             if (selectedKey.StartsWith("camera:")) {
-                ConfigNode i = session.Data.GetNode("INTEGRATION");
-                return i == null ? null : i.GetNodes("CAMERA").FirstOrDefault(n => Key(n) == selectedKey);
+                ConfigNode integration = session.Data.GetNode("INTEGRATION");
+                return integration == null ? null : integration.GetNodes("CAMERA").FirstOrDefault(n => Key(n) == selectedKey);
             }
-            ConfigNode result = session.Layout.nodes.Cast<ConfigNode>().FirstOrDefault(n => Key(n) == selectedKey)
+            return session.Layout.nodes.Cast<ConfigNode>().FirstOrDefault(n => Key(n) == selectedKey)
                     ?? preview?.Items.FirstOrDefault(i => Key(i.Node) == selectedKey)?.Node;
-            return result;
         }
         void DrawInspector()
         {
@@ -269,7 +268,7 @@ namespace UniversalIVAEditor
                 if (GUILayout.Button("Assign slot")) Run(() => {
                     // int.Parse throws on non-numeric text, and Run shows the message.
                     int slot = int.Parse(fields["slot"], CultureInfo.InvariantCulture);
-                    if (slot < 0 || slot >= module.part.CrewCapacity) throw new Exception("Slot must be between 0 and " + (module.part.CrewCapacity - 1));
+                    if (slot < 0 || slot >= partTarget.part.CrewCapacity) throw new Exception("Slot must be between 0 and " + (partTarget.part.CrewCapacity - 1));
                     session.Checkpoint();
                     // Swaps slots with the seat that already holds the target slot, keeping slots
                     // unique.
@@ -285,8 +284,8 @@ namespace UniversalIVAEditor
                 session.Checkpoint(); ConfigNode n = Configuration.Copy(selected);
                 if (selected.name == "PROP_EDIT") {
                     n.SetValue("cloneIndex", selected.GetValue("index"), true);
-                    foreach (string part in new[] { "Identity", "Occurrence", "Count" }) if (selected.HasValue("source" + part)) {
-                        n.SetValue("clone" + part, selected.GetValue("source" + part), true); n.RemoveValues("source" + part); } }
+                    foreach (string suffix in new[] { "Identity", "Occurrence", "Count" }) if (selected.HasValue("source" + suffix)) {
+                        n.SetValue("clone" + suffix, selected.GetValue("source" + suffix), true); n.RemoveValues("source" + suffix); } }
                 n.name = "PROP_ADD"; n.RemoveValues("index"); n.RemoveValues("delete"); n.SetValue("id", Guid.NewGuid().ToString("N"), true);
                 session.Layout.AddNode(n); selectedKey = Key(n); Changed(false);
             });
@@ -449,8 +448,8 @@ namespace UniversalIVAEditor
         float RingAngle(Ray ray)
         {
             if (GizmoController.RelativePlanePoint(ray, dragOrigin, dragAxisWorld, out Vector3 hit)) {
-                Vector3 local = hit; return Mathf.Atan2(Vector3.Dot(local, dragAxes[(dragAxis + 2) % 3]),
-                    Vector3.Dot(local, dragAxes[(dragAxis + 1) % 3])) * Mathf.Rad2Deg;
+                return Mathf.Atan2(Vector3.Dot(hit, dragAxes[(dragAxis + 2) % 3]),
+                    Vector3.Dot(hit, dragAxes[(dragAxis + 1) % 3])) * Mathf.Rad2Deg;
             }
             Vector2 center = preview.ScreenPoint(dragOrigin, screenView), p = ScreenMouse - center;
             return Mathf.Atan2(-p.y, p.x) * Mathf.Rad2Deg;

@@ -39,7 +39,7 @@ namespace UniversalIVAEditor
             // Metadata and the save form are replaced into the session only when the signature
             // differs, so an unchanged preset is not replaced.
             ConfigNode value = PresetInfo.WithMetadata(session.Data, filename, presetAuthor, presetDescription);
-            value = MASBootstrap.ForSave(value, catalog, module.part);
+            value = MASBootstrap.ForSave(value, catalog, partTarget.part);
             if (Configuration.Signature(value) != Configuration.Signature(session.Data))
                 session.Replace(value);
             // Marks this data object as synced, so the next SyncPresetInfo keeps the edited
@@ -75,7 +75,7 @@ namespace UniversalIVAEditor
             Catalog imports = Catalog.Read();
             // Snapshot and Preflight can throw before any editor state changes. The catalog and
             // session are swapped only after both succeed.
-            ConfigNode draft = PresetFile.Snapshot(imported, imports, module.part.partInfo.name, module.part.CrewCapacity);
+            ConfigNode draft = PresetFile.Snapshot(imported, imports, partTarget.part.partInfo.name, partTarget.part.CrewCapacity);
             LayoutEngine.Preflight(draft, imports);
             EndPointer(true);
             catalog = imports;
@@ -87,14 +87,14 @@ namespace UniversalIVAEditor
             Changed(false);
             // A validation failure still leaves the preset open, with the reason appended to the
             // message.
-            message = "Opened " + Path.GetFileName(importPath) + " for " + module.part.partInfo.name + ". Apply for Part to activate."; try { imports.Validate(draft, module.part.partInfo.name, module.part.CrewCapacity, true); }
+            message = "Opened " + Path.GetFileName(importPath) + " for " + partTarget.part.partInfo.name + ". Apply for Part to activate."; try { imports.Validate(draft, partTarget.part.partInfo.name, partTarget.part.CrewCapacity, true); }
             catch (FormatException e) { message += " Needs editing before Apply: " + e.Message; }
         }
         void Export()
         {
             if (session == null) throw new FormatException("Choose an IVA first");
             CommitPresetInfo();
-            catalog.Validate(session.Data, module.part.partInfo.name, module.part.CrewCapacity, false);
+            catalog.Validate(session.Data, partTarget.part.partInfo.name, partTarget.part.CrewCapacity, false);
             // Ids are forked on a separate EditSession built for the export, and the live session
             // is only marked saved.
             EditSession export = new EditSession(session.Data);

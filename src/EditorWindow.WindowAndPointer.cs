@@ -41,7 +41,7 @@ namespace UniversalIVAEditor
         void DrawWindow(int id)
         {
             GUILayout.BeginHorizontal();
-            if (GUILayout.Button("IVA : " + (module?.part.partInfo.title ?? "select target")))
+            if (GUILayout.Button("IVA : " + (partTarget?.part.partInfo.title ?? "select target")))
                 choosingTarget = !choosingTarget;
             if (GUILayout.Button("Close", GUILayout.Width(55))) {
                 // The horizontal group is closed before returning to keep IMGUI layout groups
@@ -49,7 +49,7 @@ namespace UniversalIVAEditor
                 Close(); GUILayout.EndHorizontal(); return;
             }
             GUILayout.EndHorizontal();
-            if (choosingTarget || module == null) {
+            if (choosingTarget || partTarget == null) {
                 GUILayout.Label("Choose a crewed part. Apply affects its part type.");
                 listScroll = GUILayout.BeginScrollView(listScroll);
                 var crewedParts = EditorLogic.fetch.ship.parts.Where(p => p.CrewCapacity > 0).ToArray();
@@ -180,11 +180,11 @@ namespace UniversalIVAEditor
             GUILayout.BeginHorizontal();
             if (GUILayout.Button("Apply for Part")) Run(() => {
                 if (session == null) throw new Exception("Choose an IVA first");
-                CommitPresetInfo(); module.Commit(session.Data); catalog = PresetStore.Library; session.MarkSaved();
+                CommitPresetInfo(); partTarget.Commit(session.Data); catalog = PresetStore.Library; session.MarkSaved();
                 message = RevivaIntegration.Installed && !RevivaIntegration.Available ? "Preset saved. " + RevivaIntegration.Status
                     : RevivaIntegration.Installed ? "Preset registered in IVA Switch. Select it there to activate." : "Part preset saved externally.";
             });
-            if (GUILayout.Button("Reset for Part")) Run(() => { module.RestoreOriginal(); session = null; Begin(module, propsMode); });
+            if (GUILayout.Button("Reset for Part")) Run(() => { partTarget.RestoreOriginal(); session = null; Begin(partTarget, propsMode); });
             GUILayout.EndHorizontal();
             if (filesPanel) DrawUserPresets();
             if (Log.DebugEnabled) {

@@ -11,7 +11,7 @@ namespace UniversalIVAEditor
         /// The static reference lets Open reach the live window.
         /// </summary>
         static EditorWindow instance;
-        PartTarget module;
+        PartTarget partTarget;
         Catalog catalog;
         EditSession session;
         Preview preview;
@@ -76,7 +76,7 @@ namespace UniversalIVAEditor
         void Begin(PartTarget target,bool props)
         {
             EndPointer(true);gizmos.Dispose();
-            if(module?.part!=null)module.part.SetHighlight(false,false);preview?.Dispose();preview=null;session=null;module=target;propsMode=props;
+            if(partTarget?.part!=null)partTarget.part.SetHighlight(false,false);preview?.Dispose();preview=null;session=null;partTarget=target;propsMode=props;
             open=true;catalog=Catalog.Read();target.part.SetHighlight(true,false);choosingTarget=false;fields.Clear();cameraRenames.Clear();showExterior=true;
             ConfigNode snapshot=null;string error=null;try
             { snapshot=target.Snapshot; }catch(Exception e)
@@ -100,7 +100,7 @@ namespace UniversalIVAEditor
         void Close()
         {
             EndPointer(true);gizmos.Dispose();thumbnails.Dispose();
-            if(module?.part!=null)module.part.SetHighlight(false,false);SaveUI();preview?.Dispose();preview=null;session=null;presetInfoData=null;presetAuthor="";presetDescription="";metadataEditControl=null;open=false;selected=null;selectedItem=null;dragAxis=-1;propListNames=null;propListCatalog=null;propListSearch=null;displayDirty=false;fields.Clear();
+            if(partTarget?.part!=null)partTarget.part.SetHighlight(false,false);SaveUI();preview?.Dispose();preview=null;session=null;presetInfoData=null;presetAuthor="";presetDescription="";metadataEditControl=null;open=false;selected=null;selectedItem=null;dragAxis=-1;propListNames=null;propListCatalog=null;propListSearch=null;displayDirty=false;fields.Clear();
             InputLockManager.RemoveControlLock("UniversalIVAEditor");launcher?.SetFalse(false);
         }
         void OnDestroy()
@@ -122,9 +122,9 @@ namespace UniversalIVAEditor
             // Closes when the editor no longer has a ship.
             if(global::EditorLogic.fetch?.ship==null){Close();return;}
             // When the target part leaves the ship, the editor drops back to the part chooser.
-            if(module!=null && (module.part==null||!global::EditorLogic.fetch.ship.parts.Contains(module.part)))
+            if(partTarget!=null && (partTarget.part==null||!global::EditorLogic.fetch.ship.parts.Contains(partTarget.part)))
             {
-                EndPointer(true);gizmos.Dispose();preview?.Dispose();preview=null;session=null;module=null;choosingTarget=true;
+                EndPointer(true);gizmos.Dispose();preview?.Dispose();preview=null;session=null;partTarget=null;choosingTarget=true;
             }
             if(dirtyPreview && session != null)
             {
@@ -135,7 +135,7 @@ namespace UniversalIVAEditor
                 try
                 {
                     Configuration.Versioned(session.Data);
-                    if(preview==null)preview=new Preview();preview.Build(session,catalog,module.part);preview.Exterior(showExterior);preview.ExteriorTransparency(exteriorTransparency);
+                    if(preview==null)preview=new Preview();preview.Build(session,catalog,partTarget.part);preview.Exterior(showExterior);preview.ExteriorTransparency(exteriorTransparency);
                     selectedItem=preview.Items.FirstOrDefault(i=>Key(i.Node)==selectedKey); selected=FindSelected();fields.Clear();
                     RestoreCameraSelection();
                     if(selectedKey.StartsWith("eva:")){if(selected==null){selectedKey="";selectedItem=null;}else if(mode==2&&selected.name!="LADDER")mode=0;}
@@ -173,7 +173,7 @@ namespace UniversalIVAEditor
                 displayDirty=session?.IsDirty ?? false;nextDirtyCheck=Time.unscaledTime+.25f;
             }
             window=GUI.Window(731962,window,DrawWindow,"Universal IVA Editor — "+(
-                module?.part?.partInfo.title??"Choose IVA target")+(displayDirty?" *":""));
+                partTarget?.part?.partInfo.title??"Choose IVA target")+(displayDirty?" *":""));
             if(!string.IsNullOrEmpty(GUI.tooltip))
                 GUI.Box(new Rect(Mathf.Max(0,Mathf.Min(Screen.width-310,ScreenMouse.x+14)),Mathf.Min(Screen.height-90,ScreenMouse.y+16),300,72),GUI.tooltip);
             GUI.skin=old;
