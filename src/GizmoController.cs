@@ -71,8 +71,7 @@ namespace UniversalIVAEditor {
         public void Render(Camera camera) {
             if (root == null || !root.activeSelf) return;
             if (overlay == null) {
-                GameObject cameraObject = new GameObject("UIVA_GizmoCamera");
-                overlay = cameraObject.AddComponent<Camera>();
+                overlay = new GameObject("UIVA_GizmoCamera").AddComponent<Camera>();
                 overlay.enabled = false;
             }
             overlay.CopyFrom(camera);
@@ -130,13 +129,11 @@ namespace UniversalIVAEditor {
                     else Add(GameObject.CreatePrimitive(PrimitiveType.Cube), axis, direction * 0.95f, Quaternion.identity, Vector3.one * 0.105f);
                 }
                 if (mode == 0) {
-                    // Despite the names, the first vector is passed as the position and the second
-                    // as the scale. The result is a 0.18 square at 0.28 along the two other axes,
-                    // 0.012 thick along this axis. Pick uses the same centre and a half-width of
-                    // 0.09.
-                    Vector3 scale = Vector3.one * 0.28f; scale[axis] = 0f;
-                    Vector3 offset = Vector3.one * 0.18f; offset[axis] = 0.012f;
-                    Add(GameObject.CreatePrimitive(PrimitiveType.Cube), axis + 3, scale, Quaternion.identity, offset);
+                    // A 0.18 square at 0.28 along the two other axes, 0.012 thick along this axis.
+                    // Pick uses the same centre and a half-width of 0.09.
+                    Vector3 center = Vector3.one * 0.28f; center[axis] = 0f;
+                    Vector3 size = Vector3.one * 0.18f; size[axis] = 0.012f;
+                    Add(GameObject.CreatePrimitive(PrimitiveType.Cube), axis + 3, center, Quaternion.identity, size);
                 }
             }
             if (mode == 2) Add(GameObject.CreatePrimitive(PrimitiveType.Cube), 6, Vector3.zero, Quaternion.identity, Vector3.one * 0.13f);
@@ -177,9 +174,9 @@ namespace UniversalIVAEditor {
             if (Target == null || root == null || !root.activeSelf) return -1;
             pickMatrix = root.transform.localToWorldMatrix;
             pickCenter = rect.center;
-            float tf = Mathf.Tan(camera.fieldOfView * Mathf.Deg2Rad * 0.5f);
+            float tan = Mathf.Tan(camera.fieldOfView * Mathf.Deg2Rad * 0.5f);
             // Pixels per unit at depth 1. For a rect 900 high with fov 60 this is 450/0.577 ≈ 779.
-            pickScale = new Vector2(rect.width * 0.5f / tf / camera.aspect, rect.height * 0.5f / tf);
+            pickScale = new Vector2(rect.width * 0.5f / tan / camera.aspect, rect.height * 0.5f / tan);
             // An axis is picked only if it lies within 10 pixels, and the closest one wins.
             int best = -1; float bestDistance = 10f;
             for (int axis = 0; axis < 3; axis++) {
@@ -269,8 +266,8 @@ namespace UniversalIVAEditor {
             for (int ring = 0; ring < 96; ring++) for (int tube = 0; tube < 8; tube++) {
                     float a = ring * Mathf.PI * 2 / 96f, b = tube * Mathf.PI * 2 / 8f; float radius = 1 + 0.014f * Mathf.Cos(b);
                     vertices[ring * 8 + tube] = new Vector3(Mathf.Cos(a) * radius, 0.014f * Mathf.Sin(b), Mathf.Sin(a) * radius);
-                    int t = (ring * 8 + tube) * 6, v = ring * 8 + tube, vr = ((ring + 1) % 96) * 8 + tube, vt = ((ring + 1) % 96) * 8 + (tube + 1) % 8, vos = ring * 8 + (tube + 1) % 8;
-                    triangles[t] = v; triangles[t + 1] = vos; triangles[t + 2] = vr; triangles[t + 3] = vos; triangles[t + 4] = vt; triangles[t + 5] = vr;
+                    int t = (ring * 8 + tube) * 6, v = ring * 8 + tube, vr = ((ring + 1) % 96) * 8 + tube, vrt = ((ring + 1) % 96) * 8 + (tube + 1) % 8, vt = ring * 8 + (tube + 1) % 8;
+                    triangles[t] = v; triangles[t + 1] = vt; triangles[t + 2] = vr; triangles[t + 3] = vt; triangles[t + 4] = vrt; triangles[t + 5] = vr;
                 }
             Mesh mesh = new Mesh { name = "UIVA rotation ring" }; mesh.vertices = vertices; mesh.triangles = triangles; mesh.RecalculateNormals(); mesh.RecalculateBounds();
             return mesh;

@@ -12,8 +12,7 @@ namespace UniversalIVAEditor
         public static Transform CreateGroup(Transform parent)
         {
             RootScale(parent.localScale);
-            GameObject group = new GameObject("UIVA_LayoutTransform");
-            Transform transform = group.transform;
+            Transform transform = new GameObject("UIVA_LayoutTransform").transform;
             transform.SetParent(parent, false);
             return transform;
         }
@@ -64,18 +63,18 @@ namespace UniversalIVAEditor
             // that scale is factored out; do not approximate shear or reflection.
             for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) if (float.IsNaN(local[r, c]) || float.IsInfinity(local[r, c])) throw new FormatException("Seat hierarchy contains a non-finite transform");
             // The 3x3 columns are the scaled local axes; their lengths give per-axis scale.
-            Vector3 ax = new Vector3(local.m00, local.m10, local.m20);
-            Vector3 by = new Vector3(local.m01, local.m11, local.m21);
-            Vector3 cz = new Vector3(local.m02, local.m12, local.m22);
-            Vector3 scale = new Vector3(ax.magnitude, by.magnitude, cz.magnitude);
+            Vector3 xAxis = new Vector3(local.m00, local.m10, local.m20);
+            Vector3 yAxis = new Vector3(local.m01, local.m11, local.m21);
+            Vector3 zAxis = new Vector3(local.m02, local.m12, local.m22);
+            Vector3 scale = new Vector3(xAxis.magnitude, yAxis.magnitude, zAxis.magnitude);
             if (scale.x < 1e-8f || scale.y < 1e-8f || scale.z < 1e-8f) throw new FormatException("Seat hierarchy has a zero scale; keep the original seat configuration");
-            ax /= scale.x; by /= scale.y; cz /= scale.z;
+            xAxis /= scale.x; yAxis /= scale.y; zAxis /= scale.z;
             // Axes must be orthogonal within 2e-4 and right-handed. Scale (-1,1,1) gives a triple
             // product of -1 and throws, so negative scale is never captured.
-            if (Math.Abs(Vector3.Dot(ax, by)) > 2e-4f || Math.Abs(Vector3.Dot(ax, cz)) > 2e-4f || Math.Abs(Vector3.Dot(by, cz)) > 2e-4f || Vector3.Dot(Vector3.Cross(ax,by),cz) < 0.999f)
+            if (Math.Abs(Vector3.Dot(xAxis, yAxis)) > 2e-4f || Math.Abs(Vector3.Dot(xAxis, zAxis)) > 2e-4f || Math.Abs(Vector3.Dot(yAxis, zAxis)) > 2e-4f || Vector3.Dot(Vector3.Cross(xAxis,yAxis),zAxis) < 0.999f)
                 throw new FormatException("Seat hierarchy contains shear or reflection; keep the original seats rather than flattening their transforms");
             Vector3 position = new Vector3(local.m03, local.m13, local.m23);
-            Quaternion rotation = Rotation(ax, by, cz);
+            Quaternion rotation = Rotation(xAxis, yAxis, zAxis);
             EditSession.SetVector(node, "position", position);
             EditSession.SetRotation(node, rotation);
             EditSession.SetVector(node, "scale", scale);

@@ -165,8 +165,8 @@ namespace UniversalIVAEditor
                     // The pose goes on the placeholder, leaving the copied prop at its own local
                     // offset inside it.
                     Configuration.ApplyTransform(placeholder, add);
-                    Bounds visual; int visualCount;
-                    if (!PropVisualFactory.Bounds(placeholder, out visual, out visualCount))
+                    Bounds bounds; int visualCount;
+                    if (!PropVisualFactory.Bounds(placeholder, out bounds, out visualCount))
                         Warnings.Add("Added Prop has no active renderable mesh: " + add.GetValue("name"));
                     Log.Trace("Added preview Prop=" + add.GetValue("name") + " sourceActive=" + prototype.gameObject.activeSelf + " copyActive=" + copy.gameObject.activeSelf + " renderers=" + visualCount);
                     transform = placeholder;
@@ -238,13 +238,13 @@ namespace UniversalIVAEditor
             camera.targetTexture = image;
             foreach (var angle in new[] { new Vector3(35f, 25f, 0f), new Vector3(-25f, 200f, 0f) })
             {
-                var light = new GameObject("Preview light");
-                light.transform.SetParent(root.transform, false);
-                light.transform.localRotation = Quaternion.Euler(angle);
-                var l = light.AddComponent<Light>();
-                l.type = LightType.Directional;
-                l.intensity = 1f;
-                l.cullingMask = 1 << Layer;
+                var lightObject = new GameObject("Preview light");
+                lightObject.transform.SetParent(root.transform, false);
+                lightObject.transform.localRotation = Quaternion.Euler(angle);
+                var light = lightObject.AddComponent<Light>();
+                light.type = LightType.Directional;
+                light.intensity = 1f;
+                light.cullingMask = 1 << Layer;
             }
             // Neutral poses go on only after every copy exists. Transforms with no copy map to
             // null, and repeated warnings from several props are added once.

@@ -33,13 +33,13 @@ namespace UniversalIVAEditor;public sealed class PropThumbnailCache:IDisposable{
    var copy=visuals.CopyProp(proto.transform,root.transform);Bounds bounds;int count;
    if(!PropVisualFactory.Bounds(copy,out bounds,out count))throw new InvalidOperationException("No active renderable mesh");
    camera=new GameObject("UIVA_ThumbnailCamera").AddComponent<Camera>();camera.enabled=false;
-   camera.clearFlags=CameraClearFlags.SolidColor;camera.backgroundColor=new Color(.88f,.9f,.92f);camera.cullingMask=1<<28;camera.fieldOfView=35;
+   camera.clearFlags=CameraClearFlags.SolidColor;camera.backgroundColor=new Color(.88f,.9f,.92f);camera.cullingMask=1<<visuals.Layer;camera.fieldOfView=35;
    camera.nearClipPlane=.0001f;camera.farClipPlane=10000;camera.aspect=1;camera.transform.rotation=Quaternion.Euler(12,165,0);
    // Backs the camera off until the bounds sphere fits half the field of view, plus 15% margin.
    // Extents magnitude 0.5 gives 0.5 / sin(17.5°) × 1.15 ≈ 1.91.
    var distance=Mathf.Max(.01f,bounds.extents.magnitude/Mathf.Sin(camera.fieldOfView*Mathf.Deg2Rad*.5f)*1.15f);
    camera.transform.position=bounds.center-camera.transform.forward*distance;
-   foreach(var pitch in new[]{new Vector3(30,30,0),new Vector3(-30,200,0)}){var go=new GameObject("Thumbnail light");go.transform.SetParent(root.transform,false);go.transform.rotation=Quaternion.Euler(pitch);var light=go.AddComponent<Light>();light.type=LightType.Directional;light.cullingMask=1<<28;light.intensity=1;}
+   foreach(var angle in new[]{new Vector3(30,30,0),new Vector3(-30,200,0)}){var go=new GameObject("Thumbnail light");go.transform.SetParent(root.transform,false);go.transform.rotation=Quaternion.Euler(angle);var light=go.AddComponent<Light>();light.type=LightType.Directional;light.cullingMask=1<<visuals.Layer;light.intensity=1;}
    entry.Image=new RenderTexture(128,128,16);entry.Image.Create();camera.targetTexture=entry.Image;camera.Render();camera.targetTexture=null;
   }catch(Exception exception){
    entry.Error=exception.Message;
