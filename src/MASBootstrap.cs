@@ -106,12 +106,12 @@ namespace UniversalIVAEditor {
             if (profiles != null) return profiles;
             profiles = new List<MASConfiguration.Candidate>();
             if (PartLoader.LoadedPartsList != null) foreach (var info in PartLoader.LoadedPartsList) {
-                var part = info.partConfig; if (part == null) continue;
+                var partConfig = info.partConfig; if (partConfig == null) continue;
                 // The last MASFlightComputer node wins, as in Profile, so a later override of the
                 // module is the one used.
-                var module = part.GetNodes("MODULE").LastOrDefault(n => n.GetValue("name") == "MASFlightComputer"); if (module == null) continue;
+                var module = partConfig.GetNodes("MODULE").LastOrDefault(n => n.GetValue("name") == "MASFlightComputer"); if (module == null) continue;
                 profiles.Add(new MASConfiguration.Candidate { Part = info.name,
-                    Internals = IvaReferences(part).Distinct(StringComparer.Ordinal).ToArray(),
+                    Internals = IvaReferences(partConfig).Distinct(StringComparer.Ordinal).ToArray(),
                     Module = MASConfiguration.Sanitize(module) });
             }
             return profiles;
@@ -127,12 +127,12 @@ namespace UniversalIVAEditor {
         public static ConfigNode ForSave(ConfigNode snapshot, Catalog catalog, Part target = null) {
             // Works on a copy so the caller's snapshot is never changed; a copy is returned even
             // when MAS is not needed.
-            var module = Configuration.Copy(snapshot); if (!MASConfiguration.Needs(module, catalog)) return module;
+            var copy = Configuration.Copy(snapshot); if (!MASConfiguration.Needs(copy, catalog)) return copy;
             // Without a target, the prefab of the part named in the snapshot is used; an unknown
             // name gives null.
-            if (target == null) target = PartLoader.LoadedPartsList?.FirstOrDefault(p => p.name == module.GetValue("part"))?.partPrefab;
-            var profile = Profile(module, target); Log.Trace("MAS automatic profile part="+module.GetValue("part")+" source="+profile.GetValue("source")+" donor="+profile.GetValue("sourcePart"));
-            return MASConfiguration.Attach(module, profile);
+            if (target == null) target = PartLoader.LoadedPartsList?.FirstOrDefault(p => p.name == copy.GetValue("part"))?.partPrefab;
+            var profile = Profile(copy, target); Log.Trace("MAS automatic profile part="+copy.GetValue("part")+" source="+profile.GetValue("source")+" donor="+profile.GetValue("sourcePart"));
+            return MASConfiguration.Attach(copy, profile);
         }
 
         public static void Prepare(Part part, InternalModel model, ConfigNode snapshot, Catalog catalog) {
@@ -193,8 +193,7 @@ namespace UniversalIVAEditor {
         private static bool ComputerStarting(PartModule __instance, out Scope __state) {
             __state = null; if (!Owned(__instance) && !IntegrationState.Owns(__instance.part)) return true;
             var run = Run(__instance);
-            var active = run.Invoking;
-            if (active) { __state = Enter(__instance.part, "MAS computer"); return true; }
+            if (run.Invoking) { __state = Enter(__instance.part, "MAS computer"); return true; }
             if (run.Attempted || run.Failed || Api.Ready(__instance)) return false;
             var runtime = __instance.part.GetComponent<MASRuntime>(); if (runtime == null) return true;
             runtime.Wake();

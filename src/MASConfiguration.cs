@@ -7,16 +7,16 @@ using System.Text;
 
 namespace UniversalIVAEditor {
   public static class MASConfiguration {
-    public static bool Module(string name) => name == "MASComponent" || name == "MASMonitor" || name == "MASNavBall" || (name ?? "").StartsWith("AvionicsSystems.", StringComparison.Ordinal);
+    public static bool IsMASModule(string name) => name == "MASComponent" || name == "MASMonitor" || name == "MASNavBall" || (name ?? "").StartsWith("AvionicsSystems.", StringComparison.Ordinal);
     /// <summary>
     /// True if the internal model or any prop placed by the layout carries a MAS module. A missing
     /// layout or an unknown internal gives false.
     /// </summary>
     public static bool Needs(ConfigNode snapshot, Catalog catalog) {
       var layout = snapshot?.GetNode("UIVA_LAYOUT");
-      if (layout == null || !catalog.Internals.TryGetValue(layout.GetValue("internal") ?? "", out var inside)) return false;
-      if (inside.GetNodes("MODULE").Any(n => Module(n.GetValue("name")))) return true;
-      return PropIntegration.PropNames(layout, inside).Any(name => catalog.Props.TryGetValue(name ?? "", out var prop) && prop.GetNodes("MODULE").Any(n => Module(n.GetValue("name"))));
+      if (layout == null || !catalog.Internals.TryGetValue(layout.GetValue("internal") ?? "", out var internalNode)) return false;
+      if (internalNode.GetNodes("MODULE").Any(n => IsMASModule(n.GetValue("name")))) return true;
+      return PropIntegration.PropNames(layout, internalNode).Any(name => catalog.Props.TryGetValue(name ?? "", out var prop) && prop.GetNodes("MODULE").Any(n => IsMASModule(n.GetValue("name"))));
     }
     public static ConfigNode Sanitize(ConfigNode module) {
       if (module == null || module.GetValue("name") != "MASFlightComputer") throw new FormatException("Expected a MASFlightComputer configuration");
@@ -51,10 +51,10 @@ namespace UniversalIVAEditor {
       // The saved profile keeps its source values, but its MODULE is sanitized again. A missing
       // MODULE, or one that is not a MASFlightComputer, throws FormatException.
       if (snapshotProfile != null) { var result = Configuration.Copy(snapshotProfile); result.RemoveNodes("MODULE"); result.AddNode(Sanitize(snapshotProfile.GetNode("MODULE"))); return result; }
-      var layout = snapshot.GetNode("UIVA_LAYOUT").GetValue("internal");
+      var internalName = snapshot.GetNode("UIVA_LAYOUT").GetValue("internal");
       var seen = new HashSet<string>(StringComparer.Ordinal);
       // A candidate with null Internals is treated as empty and never matches.
-      foreach (var c in candidates.OrderBy(c => c.Part, StringComparer.Ordinal)) if (c.Module != null && (c.Internals ?? new string[0]).Contains(layout, StringComparer.Ordinal)) {
+      foreach (var c in candidates.OrderBy(c => c.Part, StringComparer.Ordinal)) if (c.Module != null && (c.Internals ?? new string[0]).Contains(internalName, StringComparer.Ordinal)) {
         var module = Sanitize(c.Module); if (seen.Add(Configuration.Signature(module))) return Profile("original", c.Part, module);
       }
       return Profile("default", null, Defaults());

@@ -79,30 +79,30 @@ namespace UniversalIVAEditor {
           computer = owner.AddModule(module, true); if (computer == null) throw new InvalidOperationException("Cannot create MASFlightComputer"); MASBootstrap.RegisterOwned(computer, module);
         }
       }
-      var flight = MASBootstrap.Run(computer);
+      var computerRun = MASBootstrap.Run(computer);
       if (!MASBootstrap.Api.Ready(computer)) {
-        if (flight.Attempted || flight.Failed) { Fail("MAS computer did not finish initialization; see KSP.log"); return; }
-        if (!flight.Begin(true)) { Fail("MAS computer initialization is already in progress"); return; }
+        if (computerRun.Attempted || computerRun.Failed) { Fail("MAS computer did not finish initialization; see KSP.log"); return; }
+        if (!computerRun.Begin(true)) { Fail("MAS computer initialization is already in progress"); return; }
         // The run is completed even if Start throws. The exception then reaches Update, which
         // fails the whole runtime.
-        try { MASBootstrap.Api.ComputerStart.Invoke(computer, null); } finally { flight.Complete(!flight.Failed && MASBootstrap.Api.Ready(computer)); }
-        if (!MASBootstrap.Api.Ready(computer)) { flight.Failed = true; Fail("MAS computer Lua/proxy initialization failed"); return; }
+        try { MASBootstrap.Api.ComputerStart.Invoke(computer, null); } finally { computerRun.Complete(!computerRun.Failed && MASBootstrap.Api.Ready(computer)); }
+        if (!MASBootstrap.Api.Ready(computer)) { computerRun.Failed = true; Fail("MAS computer Lua/proxy initialization failed"); return; }
       }
       IntegrationState.Report(owner, "MAS computer", computerWarning == null ? "Connected / actual operation unverified" : "Connected with configuration warnings", (MASBootstrap.Owned(computer) ? "Generated" : "Native reused") + " ID=" + MASBootstrap.Api.ComputerId.GetValue(computer));
       // Iterates over a copy because entries are removed. Props belonging to a model replaced
       // since queuing are dropped.
-      foreach (var photographed in pending.ToArray()) {
-        pending.Remove(photographed);
-        if (photographed == null || photographed.internalModel != model) continue;
-        var run = MASBootstrap.Run(photographed);
+      foreach (var prop in pending.ToArray()) {
+        pending.Remove(prop);
+        if (prop == null || prop.internalModel != model) continue;
+        var run = MASBootstrap.Run(prop);
         if (run.Attempted || run.Failed || !run.Begin(true)) continue;
-        run.Computer = computer; invokingProp = photographed;
-        try { MASBootstrap.Api.PropStarts[photographed.GetType()].Invoke(photographed, null); }
-        catch (Exception e) { run.Failed = true; IntegrationState.Report(owner, MASBootstrap.Key(photographed), "Prop initialization failed", e.GetBaseException().Message); }
+        run.Computer = computer; invokingProp = prop;
+        try { MASBootstrap.Api.PropStarts[prop.GetType()].Invoke(prop, null); }
+        catch (Exception e) { run.Failed = true; IntegrationState.Report(owner, MASBootstrap.Key(prop), "Prop initialization failed", e.GetBaseException().Message); }
         finally { run.Complete(!run.Failed); invokingProp = null; }
         // A failed prop's destroy handler releases its partial setup. Errors in that handler are
         // only logged.
-        if (run.Failed && MASBootstrap.Api.PropDestroys.TryGetValue(photographed.GetType(), out var destroy)) try { destroy.Invoke(photographed, null); } catch (Exception e) { Log.Trace("MAS failed prop cleanup: " + e.GetBaseException().Message); }
+        if (run.Failed && MASBootstrap.Api.PropDestroys.TryGetValue(prop.GetType(), out var destroy)) try { destroy.Invoke(prop, null); } catch (Exception e) { Log.Trace("MAS failed prop cleanup: " + e.GetBaseException().Message); }
       }
       AuditSources(); enabled = false;
     }

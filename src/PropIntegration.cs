@@ -40,7 +40,7 @@ namespace UniversalIVAEditor
             {
                 // Avionics modules are reported under plugin AvionicsSystems, with the module name
                 // as the method.
-                if (node.name == "MODULE" && MASConfiguration.Module(node.GetValue("name")))
+                if (node.name == "MODULE" && MASConfiguration.IsMASModule(node.GetValue("name")))
                 {
                     var result = new ConfigNode("PLUGIN_REF"); result.AddValue("name", "AvionicsSystems"); result.AddValue("method", node.GetValue("name"));
                     yield return result;

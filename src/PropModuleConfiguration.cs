@@ -71,8 +71,8 @@ namespace UniversalIVAEditor
                 if (RPMTextBinding.Failed(module)) { prop.internalModules.Remove(module); continue; }
                 if (restored.TryGetValue(module, out _)) continue;
                 Type type = module.GetType();
-                FieldInfo boxField = type.GetField("moduleConfig", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                string policy = Policy(type.FullName, boxField != null);
+                FieldInfo configField = type.GetField("moduleConfig", Flags);
+                string policy = Policy(type.FullName, configField != null);
                 // These are not marked as restored, so they are checked again on each call.
                 if (policy == "loading-only" || policy == "preserve") { Log.Trace("Preserved loaded module: " + type.FullName); continue; }
                 try
@@ -84,11 +84,11 @@ namespace UniversalIVAEditor
                     {
                         // Non-public constructors are allowed. The holder's Node receives the
                         // resolved config.
-                        object holder = Activator.CreateInstance(boxField.FieldType, true);
-                        FieldInfo node = boxField.FieldType.GetField("Node", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                        if (node == null) throw new NotSupportedException("RPM configuration holder changed");
-                        node.SetValue(holder, config);
-                        boxField.SetValue(module, holder);
+                        object holder = Activator.CreateInstance(configField.FieldType, true);
+                        FieldInfo nodeField = configField.FieldType.GetField("Node", Flags);
+                        if (nodeField == null) throw new NotSupportedException("RPM configuration holder changed");
+                        nodeField.SetValue(holder, config);
+                        configField.SetValue(module, holder);
                     }
                     else
                         RestoreCallbacks(module, originalModule, config);
@@ -110,22 +110,22 @@ namespace UniversalIVAEditor
         private static void RestoreCallbacks(InternalModule module, InternalModule original, ConfigNode config)
         {
             if (original == null) throw new InvalidOperationException("RPM callback template unavailable");
-            FieldInfo setsField = module.GetType().GetField("variableSets", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            FieldInfo setsField = module.GetType().GetField("variableSets", Flags);
             IList templates = (IList)setsField.GetValue(original);
             ConfigNode[] nodes = config.GetNodes("VARIABLESET");
             if (templates.Count != nodes.Length) throw new FormatException("RPM callback template/config count differs");
             IList rebuilt = (IList)Activator.CreateInstance(setsField.FieldType);
             Type setType = setsField.FieldType.GetGenericArguments()[0];
-            UnityEngine.Component[] originalParts = original.GetComponents(setType), runtimeParts = module.GetComponents(setType);
+            UnityEngine.Component[] originalSets = original.GetComponents(setType), runtimeSets = module.GetComponents(setType);
             for (int i = 0; i < templates.Count; i++)
             {
                 // A template's position among the original's components of that type selects the
                 // counterpart at the same position on the runtime module.
-                int index = Array.IndexOf(originalParts, templates[i]);
-                if (index < 0 || index >= runtimeParts.Length) throw new FormatException("RPM callback hierarchy differs");
-                setType.GetMethod("Load", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                    .Invoke(runtimeParts[index], new object[] { Configuration.Copy(nodes[i]), module.internalProp });
-                rebuilt.Add(runtimeParts[index]);
+                int index = Array.IndexOf(originalSets, templates[i]);
+                if (index < 0 || index >= runtimeSets.Length) throw new FormatException("RPM callback hierarchy differs");
+                setType.GetMethod("Load", Flags)
+                    .Invoke(runtimeSets[index], new object[] { Configuration.Copy(nodes[i]), module.internalProp });
+                rebuilt.Add(runtimeSets[index]);
             }
             // The whole list is replaced, so no sets from before the rebuild remain.
             setsField.SetValue(module, rebuilt);
