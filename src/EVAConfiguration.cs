@@ -53,14 +53,14 @@ public static class EVAConfiguration {
 		if (snapshot.GetNodes("EVA").Length > 1) {
 			throw new FormatException("Duplicate EVA block");
 		}
-		var evas = snapshot.GetNode("EVA");
-		if (evas == null) {
+		var eva = snapshot.GetNode("EVA");
+		if (eva == null) {
 			return;
 		}
 		// IDs must be unique across all ports, hatches, exits and ladders of one snapshot, using
 		// ordinal comparison.
 		var ids = new HashSet<string>(StringComparer.Ordinal);
-		foreach (var port in evas.GetNodes("PORT")) {
+		foreach (var port in eva.GetNodes("PORT")) {
 			Id(port, ids);
 			Flag(port, "boarding");
 			foreach (var kind in new[] { "HATCH", "EXIT" }) {
@@ -76,7 +76,7 @@ public static class EVAConfiguration {
 				}
 			}
 		}
-		foreach (var ladder in evas.GetNodes("LADDER")) {
+		foreach (var ladder in eva.GetNodes("LADDER")) {
 			Id(ladder, ids);
 			Configuration.ValidateTransform(ladder);
 			Size(ladder);

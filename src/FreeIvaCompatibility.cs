@@ -154,10 +154,10 @@ namespace UniversalIVAEditor
                         (name == "PropBuckleButton" && ((child.GetValue("modelName") ?? "")
                              .StartsWith("FreeIva/") ||
                             (child.GetValue("soundName") ?? "").StartsWith("FreeIva/"))))));
-                bool predictedModel = child.name == "MODEL" &&
+                bool freeIvaModel = child.name == "MODEL" &&
                     (child.GetValue("model") ?? "")
                         .StartsWith("FreeIva/", StringComparison.OrdinalIgnoreCase);
-                if (module || predictedModel || (child.name == "PROP" && FreeName(name))) node.RemoveNode(child);
+                if (module || freeIvaModel || (child.name == "PROP" && FreeName(name))) node.RemoveNode(child);
                 else Strip(child, modern);
             }
         }
@@ -232,7 +232,7 @@ namespace UniversalIVAEditor
             foreach (ConfigNode result in new[] { Configuration.Copy(source) }.Concat(FreeIvaPatchRules.Predict(source))) {
                 // Origins must point into the source's PROP list, so the facts come from source,
                 // not from the predicted result.
-                Facts resultFacts = Inspect(source);
+                Facts sourceFacts = Inspect(source);
                 View original = new View(result);
                 Dictionary<string, int> seen = new Dictionary<string, int>();
                 foreach (ConfigNode prop in original.Node.GetNodes("PROP")) {
@@ -243,7 +243,7 @@ namespace UniversalIVAEditor
                     // The n-th prop with a given hash maps to the n-th source occurrence of that
                     // hash. Extras get -1. Example: source A at [0,2] and three A props in the
                     // result give 0, 2, -1.
-                    original.Origins[prop] = resultFacts.Occurrences.TryGetValue(hash, out occurrences) && n < occurrences.Length ? occurrences[n] : -1;
+                    original.Origins[prop] = sourceFacts.Occurrences.TryGetValue(hash, out occurrences) && n < occurrences.Length ? occurrences[n] : -1;
                 }
                 // This variant compares against the normalized result but keeps the unnormalized
                 // props and Origins.
@@ -310,7 +310,7 @@ namespace UniversalIVAEditor
 
         // The prop name is part of the identity so an index cannot silently move onto a different
         // component. The occurrence and count distinguish clone operations created by FreeIVA.
-        private static void Stamp(ConfigNode n, ConfigNode source, int index, string key, Facts info = null)
+        private static void Stamp(ConfigNode n, ConfigNode source, int index, string prefix, Facts info = null)
         {
             // Example: hashes [A,B,A] and index 2 give Identity A, Occurrence 1, Count 2.
             ConfigNode[] props = source.GetNodes("PROP");
@@ -319,9 +319,9 @@ namespace UniversalIVAEditor
             info = info ?? Inspect(source);
             string hash = info.Hashes[index];
             int[] occurrences = info.Occurrences[hash];
-            n.SetValue(key + "Identity", hash, true);
-            n.SetValue(key + "Occurrence", Array.IndexOf(occurrences, index), true);
-            n.SetValue(key + "Count", occurrences.Length, true);
+            n.SetValue(prefix + "Identity", hash, true);
+            n.SetValue(prefix + "Occurrence", Array.IndexOf(occurrences, index), true);
+            n.SetValue(prefix + "Count", occurrences.Length, true);
             // Props that FreeIVA names or rules add are flagged optional, so their later absence
             // is tolerated instead of rejected.
             if (FreeName(props[index].GetValue("name")) || info.Additions.ContainsKey(hash))
@@ -367,9 +367,9 @@ namespace UniversalIVAEditor
                     // is allowed only for FreeIVA props, which are stamped against the variant so
                     // they can be found again.
                     if (index == -1) {
-                        ConfigNode source1 = match.Node.GetNodes("PROP")[saved];
-                        if (!FreeName(source1.GetValue("name")) &&
-                            !FreeIvaPatchRules.AddedProps(source).ContainsKey(PropSignature(source1)))
+                        ConfigNode variantProp = match.Node.GetNodes("PROP")[saved];
+                        if (!FreeName(variantProp.GetValue("name")) &&
+                            !FreeIvaPatchRules.AddedProps(source).ContainsKey(PropSignature(variantProp)))
                             throw new FormatException("Removed source prop: " + edit.GetValue("name"));
                         Stamp(edit, match.Node, saved, prefix, null); edit.SetValue("freeIvaOptional", "true", true); edit.SetValue("freeIvaMissing", "true", true); continue;
                     }

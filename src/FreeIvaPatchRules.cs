@@ -64,8 +64,8 @@ namespace UniversalIVAEditor
         public static Dictionary<string, int> AddedProps(ConfigNode source)
         {
             Dictionary<string, int> counts = new Dictionary<string, int>();
-            foreach (ConfigNode rule in For(source))
-                foreach (ConfigNode prop in rule.GetNodes("PROP")) {
+            foreach (ConfigNode patch in For(source))
+                foreach (ConfigNode prop in patch.GetNodes("PROP")) {
                     string hash = FreeIvaCompatibility.PropSignature(prop);
                     int n; counts[hash] = counts.TryGetValue(hash, out n) ? n + 1 : 1;
                 }

@@ -128,10 +128,10 @@ namespace UniversalIVAEditor
                 }
                 if(identity!=null&&catalog.Props.TryGetValue(identity,out var modules))
                 {
-                    ConfigNode originalModules;
+                    ConfigNode originalPlacement;
                     // Catalog modules are merged with the template's PROP node only when that prop
                     // was bound.
-                    PropModuleConfiguration.Restore(cloned,PropModuleConfiguration.Merge(modules,bindings.TryGetValue(original,out originalModules)?originalModules:null),original);
+                    PropModuleConfiguration.Restore(cloned,PropModuleConfiguration.Merge(modules,bindings.TryGetValue(original,out originalPlacement)?originalPlacement:null),original);
                 }
                 Log.Trace("Prop "+index+" name="+cloned.propName+" path="+Path(model.transform,cloned.transform)+" modules="+cloned.internalModules.Count);
             }
@@ -199,21 +199,21 @@ namespace UniversalIVAEditor
                 if(FreeIvaCompatibility.Missing(add))continue;
                 if(FreeIvaCompatibility.Optional(add)&&!catalog.Props.ContainsKey(add.GetValue("name")))continue;
                 // A clone source must carry the same prop name as the addition.
-                LayoutEngine.Binding source2=add.HasValue("cloneIndex")?RequireBinding(bindings,int.Parse(add.GetValue("cloneIndex"))):null;if(source2!=null&&source2.Name!=add.GetValue("name"))throw new FormatException("Clone source name mismatch");
-                ConfigNode node=source2==null?new ConfigNode("PROP"):Configuration.Copy(source.GetNodes("PROP")[source2.Index]);
+                LayoutEngine.Binding cloneSource=add.HasValue("cloneIndex")?RequireBinding(bindings,int.Parse(add.GetValue("cloneIndex"))):null;if(cloneSource!=null&&cloneSource.Name!=add.GetValue("name"))throw new FormatException("Clone source name mismatch");
+                ConfigNode node=cloneSource==null?new ConfigNode("PROP"):Configuration.Copy(source.GetNodes("PROP")[cloneSource.Index]);
                 // The node's own pose is reset because placement comes from the delta or wrapper
                 // transforms.
                 node.SetValue("name",add.GetValue("name"),true);node.SetValue("position","0,0,0",true);node.SetValue("rotation","0,0,0,1",true);node.SetValue("scale","1,1,1",true);
                 var prop=model.AddProp(node)??throw new FormatException("Cannot create prop "+add.GetValue("name"));
                 PropModuleConfiguration.Restore(prop,catalog.Props[add.GetValue("name")],null);
-                if(source2!=null)
+                if(cloneSource!=null)
                 {
                     // A clone source already wrapped by Delta has UIVA_Delta as its parent; going
                     // up past the baseline puts the copy beside the source's baseline.
-                    var parent=propsByIndex[source2.Index].transform.parent;if(parent.name=="UIVA_Delta")parent=parent.parent.parent;prop.transform.SetParent(parent,false);
+                    var parent=propsByIndex[cloneSource.Index].transform.parent;if(parent.name=="UIVA_Delta")parent=parent.parent.parent;prop.transform.SetParent(parent,false);
                     // Pose comes from the prefab prop, since the live source now sits at identity
                     // under its delta.
-                    prop.transform.localPosition=source2.Prop.transform.localPosition;prop.transform.localRotation=source2.Prop.transform.localRotation;prop.transform.localScale=source2.Prop.transform.localScale;
+                    prop.transform.localPosition=cloneSource.Prop.transform.localPosition;prop.transform.localRotation=cloneSource.Prop.transform.localRotation;prop.transform.localScale=cloneSource.Prop.transform.localScale;
                     Delta(prop.transform,add);
                 }
                 else

@@ -88,7 +88,7 @@ public static class RevivaIntegration{
  /// real signature.
  /// </summary>
  public static string Selection(Part part){if(!ready)return null;string key=Selected(part);if(!RevivaChoices.Owned(key))return key;RevivaChoice choice=Choice(part,key);return key+":"+(choice?.Signature??"missing");}
- public static ConfigNode Resolve(Part part){if(!ready)return null;string key=Selected(part);if(!RevivaChoices.Owned(key)||key=="UIVA_NONE")return null;var choice=Choice(part,key);if(choice==null){Report("Reviva preset selection missing for "+part.partInfo.name+": "+key);return null;}return Configuration.Copy(choice.Snapshot);}
+ public static ConfigNode Resolve(Part part){if(!ready)return null;string key=Selected(part);if(!RevivaChoices.Owned(key)||key==RevivaChoices.None)return null;var choice=Choice(part,key);if(choice==null){Report("Reviva preset selection missing for "+part.partInfo.name+": "+key);return null;}return Configuration.Copy(choice.Snapshot);}
  public static void Refresh(){
   // Blocks re-entry when refreshing parts triggers another Refresh.
   if(!ready||refreshing)return;refreshing=true;
@@ -143,12 +143,12 @@ public static class RevivaIntegration{
     if(added){
      // UIVA_BASE is always index 0. It names the original interior, or UIVA_NONE titled "None"
      // when the part has none.
-     additions.Add(CreateSubtype(RevivaChoices.Subtype("UIVA_BASE",string.IsNullOrEmpty(original)?"None":"Original IVA",original??"UIVA_NONE")));
+     additions.Add(CreateSubtype(RevivaChoices.Subtype("UIVA_BASE",string.IsNullOrEmpty(original)?"None":"Original IVA",original??RevivaChoices.None)));
      foreach(var c in target)additions.Add(CreateSubtype(RevivaChoices.Subtype(c.Key,c.Title,c.Key)));
     }
     adding=true;
     try{
-     if(reviva==null){addedReviva=reviva=part.AddModule("ModuleIVASwitch",true);internalName.SetValue(reviva,original??"UIVA_NONE");}
+     if(reviva==null){addedReviva=reviva=part.AddModule("ModuleIVASwitch",true);internalName.SetValue(reviva,original??RevivaChoices.None);}
      if(added){
       addedSwitcher=switcher=part.AddModule("ModuleB9PartSwitch",true);
       moduleID.SetValue(switcher,"IVASwitch");
@@ -192,7 +192,7 @@ public static class RevivaIntegration{
    if(leftover.TryGetValue(key,out var node)){next.Add(value);titles[value]=node.GetValue("title");leftover.Remove(key);continue;}}
   // Rebuilds UIVA_BASE if nothing survived, so the list is never empty and next[0] below always
   // exists.
-  if(next.Count==0){string fallback=Fallback(switcher.part);var baseSubtype=CreateSubtype(RevivaChoices.Subtype("UIVA_BASE",string.IsNullOrEmpty(fallback)?"None":"Original IVA",string.IsNullOrEmpty(fallback)?"UIVA_NONE":fallback));next.Add(baseSubtype);created.Add(baseSubtype);}
+  if(next.Count==0){string fallback=Fallback(switcher.part);var baseSubtype=CreateSubtype(RevivaChoices.Subtype("UIVA_BASE",string.IsNullOrEmpty(fallback)?"None":"Original IVA",string.IsNullOrEmpty(fallback)?RevivaChoices.None:fallback));next.Add(baseSubtype);created.Add(baseSubtype);}
   foreach(var node in leftover.Values){var subtype=CreateSubtype(node);next.Add(subtype);created.Add(subtype);}
   // Prefab subtypes are never set up against a module, and UI updates only run when asked for.
   bool live=updateUI&&switcher.part!=switcher.part.partInfo.partPrefab;
@@ -235,10 +235,10 @@ public static class RevivaIntegration{
  /// Empty means UIVA_NONE, or an owned preset that no longer exists with no original interior to
  /// fall back on.
  /// </summary>
- static bool EmptySelection(Part part,string key){return key=="UIVA_NONE"||(RevivaChoices.Owned(key)&&Choice(part,key)==null&&string.IsNullOrEmpty(Fallback(part)));}
+ static bool EmptySelection(Part part,string key){return key==RevivaChoices.None||(RevivaChoices.Owned(key)&&Choice(part,key)==null&&string.IsNullOrEmpty(Fallback(part)));}
  static void RequiredInternal(PartModule __instance,ref string __result){
   if(!ready)return;string key=(string)internalName.GetValue(__instance);
-  if(EmptySelection(__instance.part,key)){__result="UIVA_NONE";return;}
+  if(EmptySelection(__instance.part,key)){__result=RevivaChoices.None;return;}
   if(!RevivaChoices.Owned(key))return;var choice=Choice(__instance.part,key);__result=choice?.Snapshot.GetNode("UIVA_LAYOUT").GetValue("internal")??Fallback(__instance.part);
  }
  static void SelectionChanged(PartModule __instance,ref bool __result){

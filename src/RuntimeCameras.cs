@@ -20,7 +20,7 @@ namespace UniversalIVAEditor
         bool retiring;
         Vessel configuredVessel;
         int revision;
-        readonly List<GameObject> aliases = new List<GameObject>();
+        readonly List<GameObject> anchors = new List<GameObject>();
         sealed class HullReady
         {
             public Vessel Vessel;
@@ -61,8 +61,7 @@ namespace UniversalIVAEditor
             // overload. A null result makes Patch throw, which InstallHull logs.
             start = start.DeclaringType.GetMethod(start.Name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly, null, new Type[] { typeof(PartModule.StartState) }, null);
             harmony.Patch(start, prefix: new HarmonyLib.HarmonyMethod(typeof(RuntimeCameras), "HullStart"));
-            var save = HarmonyLib.AccessTools.Method(typeof(ProtoPartSnapshot), "Save");
-            harmony.Patch(save, postfix: new HarmonyLib.HarmonyMethod(typeof(RuntimeCameras), "StripOwnedModules"));
+            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(ProtoPartSnapshot), "Save"), postfix: new HarmonyLib.HarmonyMethod(typeof(RuntimeCameras), "StripOwnedModules"));
             // Only constructors taking a Part first are patched, so owned modules never enter
             // snapshots built from a live part.
             foreach (var constructor in typeof(ProtoPartSnapshot).GetConstructors().Where(delegate (ConstructorInfo item) { var parameters = item.GetParameters(); return parameters.Length != 0 && parameters[0].ParameterType == typeof(Part); }))
@@ -120,7 +119,7 @@ namespace UniversalIVAEditor
             state.owner = part;
             state.revision++;
             // Drops entries Unity has already destroyed; they compare equal to null.
-            state.aliases.RemoveAll(delegate (GameObject item) { return item == null; });
+            state.anchors.RemoveAll(delegate (GameObject item) { return item == null; });
             // A vessel change counts as a camera change, so views are refreshed even if no anchor
             // moved.
             state.camerasChanged = state.configuredVessel != part.vessel;
@@ -136,15 +135,15 @@ namespace UniversalIVAEditor
                 {
                     // Matches both anchor naming forms, because the config may fail before its
                     // provider is known to be valid.
-                    foreach (var alias in state.aliases.Where(delegate (GameObject item) { return item != null && (item.name == slot || item.name == "UIVA_Anchor_" + slot); }).ToArray())
-                    { state.aliases.Remove(alias); GameObject.DestroyImmediate(alias); state.camerasChanged = true; }
+                    foreach (var anchor in state.anchors.Where(delegate (GameObject item) { return item != null && (item.name == slot || item.name == "UIVA_Anchor_" + slot); }).ToArray())
+                    { state.anchors.Remove(anchor); GameObject.DestroyImmediate(anchor); state.camerasChanged = true; }
                     foreach (var created in part.Modules.Cast<PartModule>().Where(Owned).Where(delegate (PartModule module) { return !before.Contains(module); }).ToArray()) part.RemoveModule(created);
                     IntegrationState.Report(part, "Camera " + slot, exception is NotSupportedException ? "Not installed / incompatible API" : "Camera source missing / initialization failed", exception.GetBaseException().Message);
                 }
             }
             // Destroys anchors that no enabled config names. Names follow Connect: the bare slot
             // for rpm, "UIVA_Anchor_" plus the slot otherwise.
-            foreach (var alias in state.aliases.Where(delegate (GameObject item) { return item != null && !configs.Any(delegate (ConfigNode config) { return item.name == (config.GetValue("provider") == "rpm" ? config.GetValue("slot") : "UIVA_Anchor_" + config.GetValue("slot")); }); }).ToArray()) { state.aliases.Remove(alias); GameObject.DestroyImmediate(alias); state.camerasChanged = true; }
+            foreach (var anchor in state.anchors.Where(delegate (GameObject item) { return item != null && !configs.Any(delegate (ConfigNode config) { return item.name == (config.GetValue("provider") == "rpm" ? config.GetValue("slot") : "UIVA_Anchor_" + config.GetValue("slot")); }); }).ToArray()) { state.anchors.Remove(anchor); GameObject.DestroyImmediate(anchor); state.camerasChanged = true; }
             if (state.camerasChanged) state.RefreshViews();
             foreach (var module in part.Modules.Cast<PartModule>().Where(Hull).Where(delegate (PartModule candidate) { return ((Field(candidate, "cameraName") as string) ?? "").StartsWith("UIVA_", StringComparison.Ordinal); }).ToArray())
             {
@@ -160,15 +159,15 @@ namespace UniversalIVAEditor
             if (owner.internalModel == null) return;
             // Cleans up each steerable camera's cached camera object and clears the field, so it
             // no longer points at stale anchors.
-            foreach (var selector in owner.internalModel.GetComponentsInChildren<InternalModule>(true).Where(delegate (InternalModule module) { return module.GetType().FullName == "JSI.JSISteerableCamera"; }))
+            foreach (var steerableCamera in owner.internalModel.GetComponentsInChildren<InternalModule>(true).Where(delegate (InternalModule module) { return module.GetType().FullName == "JSI.JSISteerableCamera"; }))
             {
                 try
                 {
-                    var field = selector.GetType().GetField("cameraObject", Flags);
-                    var camera = field == null ? null : field.GetValue(selector);
+                    var field = steerableCamera.GetType().GetField("cameraObject", Flags);
+                    var camera = field == null ? null : field.GetValue(steerableCamera);
                     if (camera == null) continue;
                     camera.GetType().GetMethod("CleanupCameraObjects", Flags)?.Invoke(camera, null);
-                    field.SetValue(selector, null);
+                    field.SetValue(steerableCamera, null);
                 }
                 catch (Exception exception) { IntegrationState.Report(owner, "Camera refresh", "Initialization failed", exception.GetBaseException().Message); }
             }
@@ -184,7 +183,7 @@ namespace UniversalIVAEditor
                 state.retiring = true;
                 state.enabled = false;
                 state.dirty = false;
-                state.ClearAliases();
+                state.ClearAnchors();
                 UnityEngine.Object.Destroy(state);
             }
             foreach (var module in part.Modules.Cast<PartModule>().Where(Owned).ToArray()) part.RemoveModule(module);
@@ -195,14 +194,14 @@ namespace UniversalIVAEditor
             var source = config.GetValue("source");
             var provider = config.GetValue("provider");
             if (provider == "rpm" && !RPMProviderBootstrap.Available) throw new NotSupportedException("Compatible RPM camera provider is not installed");
-            var placement = CameraPlacement.Resolve(owner, config, delegate (Transform transform) { return aliases.Any(delegate (GameObject item) { return item != null && item.transform == transform; }); });
+            var placement = CameraPlacement.Resolve(owner, config, delegate (Transform transform) { return anchors.Any(delegate (GameObject item) { return item != null && item.transform == transform; }); });
             if (placement.ReadOnly) { IntegrationState.Report(owner, "Camera " + slot, "Connected / flight unverified", placement.ReusedRPM ? "Existing RPM source reused" : "Existing HullCam switching provider retained"); return; }
             var bound = placement.Anchor;
             var position = placement.Position;
             var rotation = placement.Rotation;
             var anchorName = provider == "rpm" ? slot : "UIVA_Anchor_" + slot;
-            var anchor = aliases.FirstOrDefault(delegate (GameObject item) { return item != null && item.name == anchorName; });
-            if (anchor == null) { anchor = new GameObject(anchorName); aliases.Add(anchor); camerasChanged = true; }
+            var anchor = anchors.FirstOrDefault(delegate (GameObject item) { return item != null && item.name == anchorName; });
+            if (anchor == null) { anchor = new GameObject(anchorName); anchors.Add(anchor); camerasChanged = true; }
             // Parenting the anchor under itself or a descendant would form a transform cycle.
             if (bound == anchor.transform || bound.IsChildOf(anchor.transform)) throw new FormatException("Camera binding creates a transform cycle");
             if (anchor.transform.parent != bound) camerasChanged = true;
@@ -255,11 +254,11 @@ namespace UniversalIVAEditor
             }
             IntegrationState.Report(owner, "Camera " + slot, "Connected / flight unverified", provider + " source=" + source);
         }
-        void ClearAliases()
+        void ClearAnchors()
         {
             // Anchors are destroyed immediately rather than at frame end.
-            foreach (var alias in aliases) if (alias != null) GameObject.DestroyImmediate(alias);
-            aliases.Clear();
+            foreach (var anchor in anchors) if (anchor != null) GameObject.DestroyImmediate(anchor);
+            anchors.Clear();
         }
         void Awake() { GameEvents.onVesselWasModified.Add(VesselModified); }
         void Start() { dirty = true; }
@@ -278,6 +277,6 @@ namespace UniversalIVAEditor
         /// <summary>
         /// Unsubscribes from the global event so it doesn't keep calling a destroyed component.
         /// </summary>
-        void OnDestroy() { GameEvents.onVesselWasModified.Remove(VesselModified); ClearAliases(); }
+        void OnDestroy() { GameEvents.onVesselWasModified.Remove(VesselModified); ClearAnchors(); }
     }
 }
